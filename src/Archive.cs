@@ -89,7 +89,7 @@ internal static class Archive
         if (DateTime.Now - _lastAttempt < TimeSpan.FromHours(1)) return;   // a sweep that fails should not become one a minute
 
         var latest = Paths.LatestBackup();
-        if (latest is not null && DateTime.Now - LastWriteOf(latest.Value.Name) < DueAfter) return;
+        if (latest is not null && DateTime.Now - LastWriteOf(latest.Value.File) < DueAfter) return;
 
         // The attempt time is stamped before the pull, so a failed pull also holds off the next
         // try for an hour.

@@ -21,7 +21,7 @@ internal static class Brain
 {
     static readonly Regex ExplicitPort = new(@"://[^/]*?:(\d{1,5})", RegexOptions.Compiled);
 
-    public static int PortOf(string url, int fallback)
+    public static int PortOf(string url, int fallback = 80)
     {
         var m = ExplicitPort.Match(url ?? "");
         return m.Success && int.TryParse(m.Groups[1].Value, out var p) && p > 0 && p < 65536 ? p : fallback;

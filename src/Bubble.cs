@@ -27,6 +27,8 @@ internal sealed class Bubble : Control, IFit
     private Size _body;
     private int _over = -1;
     private bool _busy;
+    private (string Text, Color Ink)? _note;
+    private int _noteH;
     private const int Head = 26, Pad = 16;
 
     /// <summary>One selectable box per piece, created as needed and reused.</summary>
@@ -131,6 +133,9 @@ internal sealed class Bubble : Control, IFit
 
     /// <summary>Drops the buttons; given a text, shows it in place as a quiet note.</summary>
     public void Settle(string text = null) { _btns.Clear(); _quiet = text is not null; Set(text ?? _text); }
+
+    /// <summary>A line under the message, in the colour given: what became of it.</summary>
+    public void Note(string text, Color colour) { _note = (text, colour); Invalidate(); }
 
     // ----- text → pieces, with a copy button on every code block -----
 
@@ -240,6 +245,13 @@ internal sealed class Bubble : Control, IFit
         // Removes the gap added after the last piece. This assumes there is at least one piece,
         // which Cut guarantees.
         h -= 8;
+        if (_note is { } note)
+        {
+            var said = Theme.Measure(note.Text, Theme.Font(9), maxW);
+            _noteH = said.Height;
+            inner = Math.Max(inner, said.Width);
+            h += 8 + _noteH;
+        }
 
         _hits.Clear();
         int x = 0, row = 0;
@@ -308,6 +320,11 @@ internal sealed class Bubble : Control, IFit
                 System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter);
             y += cr.Height + 8;
         }
+
+        if (_note is { } note)
+            System.Windows.Forms.TextRenderer.DrawText(g, note.Text, Theme.Font(9), new Rectangle(rc.X + Pad, 11 + _body.Height - _noteH, _body.Width, _noteH + 2), note.Ink,
+                System.Windows.Forms.TextFormatFlags.WordBreak | System.Windows.Forms.TextFormatFlags.TextBoxControl
+                | System.Windows.Forms.TextFormatFlags.NoPrefix | System.Windows.Forms.TextFormatFlags.NoPadding);
 
         for (int i = 0; i < _hits.Count && i < _btns.Count; i++)
         {

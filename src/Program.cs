@@ -169,7 +169,7 @@ static class Paths
     public static void EnsureBackups() { try { Directory.CreateDirectory(Backups); } catch { } }
 
     /// <summary>The newest archive's file name and roughly how long ago it was written, or null.</summary>
-    public static (string File, string Ago)? LatestBackup()
+    public static (string File, string When)? LatestBackup()
     {
         try
         {

@@ -36,4 +36,15 @@ internal static class Read
         try { return AppState.LongOf(node[key], fallback); }
         catch { return fallback; }
     }
+
+    /// <summary>A true or false: false where the field is missing or not a boolean.</summary>
+    public static bool Bool(JsonNode? node, string key)
+    {
+        if (node is null)
+        {
+            return false;
+        }
+        try { return node[key]?.GetValue<bool>() ?? false; }
+        catch { return false; }
+    }
 }

@@ -25,12 +25,12 @@ internal sealed class Server : IDisposable
     readonly HttpClient _http;
     readonly AppState _state;
 
-    public Server(AppState state, int seconds = 20)
+    public Server(AppState state, int timeoutSeconds = 20)
     {
         _state = state;
         _http = new HttpClient(Wire, disposeHandler: false)
         {
-            Timeout = TimeSpan.FromSeconds(seconds),
+            Timeout = TimeSpan.FromSeconds(timeoutSeconds),
         };
     }
 
@@ -65,7 +65,7 @@ internal sealed class Server : IDisposable
     }
 
     /// <summary>Returns (statusCode, body).</summary>
-    public async Task<(int, string)> GetJson(string path, CancellationToken ct = default)
+    public async Task<(int Code, string Body)> GetJson(string path, CancellationToken ct = default)
     {
         var (code, body, _) = await Send("GET", path, null, ct);
         return (code, body);
@@ -493,7 +493,7 @@ internal sealed class Server : IDisposable
             await onEvent("error", new JsonObject { ["message"] = msg });
             return;
         }
-        await using var stream = await resp.Content.ReadAsStreamAsync(ct);
+        using var stream = await resp.Content.ReadAsStreamAsync(ct);
         using var reader = new StreamReader(stream, Encoding.UTF8);
         string evt = "message";
         var dataLines = new List<string>();

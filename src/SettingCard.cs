@@ -36,7 +36,7 @@ internal sealed class SettingCard : Panel, IFit
         return c;
     }
 
-    public Label Words(string text, int h, Color? color = null)
+    public Label Words(string text, int h = 20, Color? color = null)
     {
         Label label = new()
         {

@@ -361,7 +361,7 @@ internal sealed class TrayContext : ApplicationContext
         catch { }
     }
 
-    public async Task SyncAsync(bool triggeredByUser) => await SyncOnce(triggeredByUser);
+    public async Task SyncAsync(bool triggeredByUser = false) => await SyncOnce(triggeredByUser);
 
     /// <summary>
     /// One sync at a time: a pass that arrives while one is running is skipped.

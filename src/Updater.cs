@@ -127,8 +127,8 @@ internal static class Updater
             {
                 return $"the download was refused ({(int)resp.StatusCode})";
             }
-            await using (Stream from = await resp.Content.ReadAsStreamAsync())
-            await using (FileStream to = new(fresh, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (Stream from = await resp.Content.ReadAsStreamAsync())
+            using (FileStream to = new(fresh, FileMode.Create, FileAccess.Write, FileShare.None))
             using (IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
                 byte[] buf = new byte[64 * 1024];

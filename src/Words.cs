@@ -37,9 +37,9 @@ sealed class Words : TextBox {
     [DllImport("user32.dll")]
     static extern bool HideCaret(IntPtr h);
     [DllImport("user32.dll")]
-    static extern IntPtr SendMessage(IntPtr h, int m, IntPtr w, IntPtr l);
+    static extern IntPtr SendMessage(IntPtr h, int m, nint w, nint l);
 
-    public int Lines_ => (int)SendMessage(Handle, 0xBA, 0, 0);
+    public int Lines_ => GetLineFromCharIndex(TextLength) + 1;
     /// <summary>
     /// The same message is sent again on a font change, but only once a handle exists.
     /// </summary>

@@ -29,6 +29,9 @@ internal static class Microphone
     [DllImport(WinMm, EntryPoint = "waveInOpen")]
     public static extern uint OpenFunction(out int handle, uint deviceId, ref Format format, Function callback, IntPtr instance, uint flags);
 
+    [DllImport(WinMm, EntryPoint = "waveInPrepareHeader")]
+    public static extern uint Prepare(int handle, ref Header header, int size);
+
     [DllImport(WinMm, EntryPoint = "waveInAddBuffer")]
     public static extern uint AddBuffer(int handle, ref Header header, int size);
 
