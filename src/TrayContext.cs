@@ -504,8 +504,8 @@ internal sealed class TrayContext : ApplicationContext
             _statusLine.Text = $"not syncing · {n} kept locally{rem} · {_state.LastSync}";
         }
         string lines = $"zalveno\n{_statusLine.Text}\n{_state.BrainLabel}\narchive: {_state.Config.Server.TrimEnd('/')}";
-        // A tray tip takes at most 127 characters.
-        _icon.Text = lines.Length > 127 ? lines[..127] : lines;
+        // A tray tip takes at most 63 characters on .NET Framework, which refuses a longer one.
+        _icon.Text = lines.Length > 63 ? lines[..63] : lines;
         _menu.Refresh();
 
         try
