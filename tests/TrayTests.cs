@@ -1,0 +1,247 @@
+using System.Reflection;
+using System.Security.Cryptography;
+
+namespace Zalveno.Tests;
+
+/// <summary>The tray program's jobs (1 to 9 in jobs.md).</summary>
+public class TrayTests
+{
+    // Job 1: the sign-in window checks the account, seals the password and sets another user's copy aside.
+    [Fact]
+    public void SignInChecksSealsAndSetsAnotherUsersCopyAside()
+    {
+        var state = Kit.Fresh();
+        File.WriteAllText(Paths.Notes, "{\"id\":\"n1\",\"text\":\"the first user's note\"}\n");
+        var (other, _) = Kit.Account();
+        Ui.Run(async () =>
+        {
+            using var form = new LoginForm(state);
+            form.Show();
+            Kit.Box(form, "Username").Text = other;
+            Kit.Box(form, "Password").Text = "not it";
+            Kit.Button(form, "Sign in").PerformClick();
+            await Ui.Until(() => Kit.Texts(form).Contains("401: that password is not the one for " + other), "the refusal");
+            Kit.Box(form, "Password").Text = "pw";
+            Kit.Button(form, "Sign in").PerformClick();
+            await Ui.Until(() => form.DialogResult == DialogResult.OK, "the sign-in");
+        });
+        Assert.Equal(other, state.Config.User);
+        var config = File.ReadAllText(Paths.Config);
+        Assert.Contains("passwordEnc", config);
+        Assert.DoesNotContain("\"pw\"", config);
+        Assert.Equal("pw", new AppState().Config.Password);
+        Assert.StartsWith("token=", File.ReadAllText(Paths.Session));
+        var kept = Directory.GetDirectories(Paths.Root, "kept-*").Single();
+        Assert.Contains("the first user's note", File.ReadAllText(Path.Combine(kept, "notes.jsonl")));
+        Assert.False(File.Exists(Paths.Notes));
+    }
+
+    // Job 1: a first start, with nothing saved, opens the sign-in window.
+    [Fact]
+    public void FirstStartAsksToSignIn()
+    {
+        bool asked = false;
+        Kit.Run("", Kit.NewHome(), 60, p =>
+        {
+            asked = Kit.Wait(() => Kit.Windows("zalveno - sign in").Length > 0, 40);
+            p.Kill();
+        });
+        Assert.True(asked);
+    }
+
+    // Job 2: the tray's long poll mirrors a change made elsewhere, and the tray says how it went.
+    [Fact]
+    public void TrayMirrorsWhatChangesElsewhere()
+    {
+        var state = Kit.Fresh(out var cookie);
+        Ui.Run(async () =>
+        {
+            using var window = new Form();
+            _ = window.Handle;
+            TrayContext.Window = window;
+            using var tray = new TrayContext(state);
+            Kit.Post(cookie, "/api/notes", new JsonObject { ["text"] = "the boiler's serial is 4417" });
+            var id = Kit.Post(cookie, "/api/notes", new JsonObject { ["text"] = "bought a kettle", ["source"] = "phone" })!["note"]!["id"]!.GetValue<string>();
+            await Ui.Until(() => File.Exists(Paths.Notes) && File.ReadAllText(Paths.Notes).Contains("bought a kettle"), "the notes mirrored", 40);
+            var line = Kit.Field<ToolStripItem>(tray, "_statusLine");
+            await Ui.Until(() => line.Text.StartsWith("synced · 2 mirrored"), "the status line");
+            Assert.StartsWith("zalveno\nsynced", Kit.Field<NotifyIcon>(tray, "_icon").Text);
+            Kit.Post(cookie, "/api/notes/delete", new JsonObject { ["id"] = id });
+            await Ui.Until(() => !File.ReadAllText(Paths.Notes).Contains("bought a kettle"), "the removal mirrored", 40);
+            TrayContext.Window = null;
+        }, 120);
+        Assert.Contains("bought a kettle", File.ReadAllText(Path.Combine(Paths.Root, "notes-removed.jsonl")));
+    }
+
+    // Job 3: the tray menu opens the window, quick add and the notes search, syncs, starts with
+    // Windows, offers an update and quits.
+    [Fact]
+    public void TrayMenuDoesWhatItsItemsSay()
+    {
+        var state = Kit.Fresh();
+        var build = Path.Combine(Kit.StubData, "app", "Zalveno.exe");
+        Ui.Run(async () =>
+        {
+            using var tray = new TrayContext(state);
+            using var window = new MainWindow(state, user => tray.SyncAsync(user));
+            state.MainWindow = window;
+            TrayContext.Window = window;
+            tray.Attach(window);
+            var menu = Kit.Field<ContextMenuStrip>(tray, "_menu");
+            ToolStripMenuItem Item(string text) => menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(text));
+
+            Item("Open zalveno").PerformClick();
+            await Ui.Until(() => window.Visible, "the window");
+            Item("Search notes").PerformClick();
+            await Ui.Until(() => Kit.One<NotesPanel>(window).Visible, "the notes page");
+            Item("Quick add").PerformClick();
+            var quick = Application.OpenForms.OfType<QuickAddForm>().Single();
+            quick.Close();
+
+            bool was = Item("Start with Windows").Checked;
+            Item("Start with Windows").PerformClick();
+            Assert.Equal(!was, AutoStart.Enabled());
+            Item("Start with Windows").PerformClick();
+            Assert.Equal(was, AutoStart.Enabled());
+
+            state.LastSync = "never";
+            Item("Sync now").PerformClick();
+            await Ui.Until(() => state.LastSync != "never", "a sync");
+
+            Directory.CreateDirectory(Path.GetDirectoryName(build)!);
+            File.Copy(typeof(FactAttribute).Assembly.Location, build, true);
+            typeof(TrayContext).GetMethod("OfferUpdate", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tray, [await Updater.Look(state)]);
+            Assert.True(Item("Update to 2.9.3").Available);
+
+            Item("Quit").PerformClick();
+            Assert.False(state.KeepRunning);
+            TrayContext.Window = null;
+        });
+        File.Delete(build);
+        Updater.Look(state).Wait();
+    }
+
+    // Job 4: quick add sends one line to /api/chat, shows the reply, and closes.
+    [Fact]
+    public void QuickAddFilesTheLineAndSaysWhatItDid()
+    {
+        var state = Kit.Fresh(out var cookie);
+        bool saved = false;
+        Ui.Run(async () =>
+        {
+            var form = new QuickAddForm(state, () => saved = true);
+            form.Show();
+            Kit.One<InputBox>(form).Box.Text = "call mum tomorrow 6pm";
+            Kit.Key(form, Keys.Enter);
+            var status = Kit.One<Label>(form);
+            await Ui.Until(() => status.Text.StartsWith("Reminder: call mum, "), "the reply");
+            Assert.EndsWith("18:00.", status.Text);
+            await Ui.Until(() => form.IsDisposed, "the box closing", 5);
+        });
+        Assert.True(saved);
+        var filed = Kit.Get(cookie, "/api/reminders?scope=open")!["items"]![0];
+        Assert.Equal("call mum", Read.Str(filed, "text"));
+        Assert.Equal(When.Ms(When.Today.AddDays(1).AddHours(18)), Read.Long(filed, "due"));
+    }
+
+    // Job 5: reminders that come due ring as cards; Done, Tomorrow and dismiss act on them.
+    [Fact]
+    public void DueRemindersRingAndTheirButtonsAct()
+    {
+        var state = Kit.Fresh(out var cookie);
+        var plants = Kit.Reminder(state, cookie, "water the plants", Kit.Now - 60_000);
+        var bank = Kit.Reminder(state, cookie, "call the bank", Kit.Now - 40_000);
+        var vet = Kit.Reminder(state, cookie, "ring the vet", Kit.Now - 20_000);
+        Ui.Run(async () =>
+        {
+            using var clock = new ReminderClock(state);
+            ReminderPopup? Card(string text) => Application.OpenForms.OfType<ReminderPopup>().FirstOrDefault(p => p.AccessibleName == "Reminder: " + text);
+            await Ui.Until(() => Card("water the plants") != null && Card("call the bank") != null && Card("ring the vet") != null, "three cards", 15);
+            Kit.Button(Card("water the plants")!, "Done").PerformClick();
+            Kit.Button(Card("call the bank")!, "Tomorrow").PerformClick();
+            Kit.One<Button>(Card("ring the vet")!, b => b.AccessibleName == "Dismiss").PerformClick();
+            await Ui.Until(() => Card("water the plants") == null && Card("call the bank") == null && Card("ring the vet") == null, "the cards closing");
+        });
+        Assert.True(Read.Bool(Kit.Open(cookie, plants), "done"));
+        Assert.Equal(When.Ms(When.Today.AddDays(1).AddHours(9)), Read.Long(Kit.Open(cookie, bank), "due"));
+        Assert.False(Read.Bool(Kit.Open(cookie, vet), "done"));
+        Assert.Contains(vet + ":", File.ReadAllText(Path.Combine(Paths.Root, "rung.txt")));
+    }
+
+    // Job 6: the morning briefing is asked of the cloud once a day after its hour.
+    [Fact]
+    public void MorningBriefingIsRaisedOnceADay()
+    {
+        var state = Kit.Fresh(out var cookie);
+        Kit.Reminder(state, cookie, "dentist", When.Ms(When.Today.AddHours(23).AddMinutes(59)));
+        string? shown = null;
+        var said = MorningBriefing.MaybeRaise(state.Config.Server, state.Cookie, 0, text => shown = text).Result;
+        Assert.Equal("Good morning. 1 due today.", said);
+        Assert.Equal(said, shown);
+        Assert.Equal(When.Now.ToString("yyyy-MM-dd"), MorningBriefing.LastDate());
+        Assert.Null(MorningBriefing.MaybeRaise(state.Config.Server, state.Cookie, 0, _ => { }, force: false).Result);
+    }
+
+    // Job 7: the nightly backup pulls the archive into backups/, and Settings' "Back up now" takes one by hand.
+    [Fact]
+    public void BackupsAreTakenNightlyAndByHand()
+    {
+        var state = Kit.Fresh(out var cookie);
+        Kit.Post(cookie, "/api/notes", new JsonObject { ["text"] = "keep this safe" });
+        typeof(Archive).GetField("_lastAttempt", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, DateTime.MinValue);
+        Archive.Nightly(state.Config.Server, state.Cookie).Wait();
+        var file = Directory.GetFiles(Paths.Backups, "zalveno-*.jsonl").Single();
+        var lines = File.ReadAllLines(file);
+        Assert.Contains("\"kind\":\"meta\"", lines[0]);
+        Assert.Contains(lines, l => l.Contains("keep this safe"));
+        Assert.Equal("automatic backup written", Archive.LastOutcome);
+        File.Delete(file);
+        Ui.Run(async () =>
+        {
+            using var form = Kit.Host(new SettingsPanel(state));
+            Kit.Button(form, "Back up now").PerformClick();
+            await Ui.Until(() => Kit.Texts(form).Contains("saved zalveno-"), "the backup line");
+        });
+        Assert.Single(Directory.GetFiles(Paths.Backups, "zalveno-*.jsonl"));
+    }
+
+    // Job 8: a newer build on the server is offered with its real size and fingerprint; under Mono
+    // the running file is mono's, so this copy refuses to swap itself (see the README).
+    [Fact]
+    public void NewerBuildIsOfferedAndCheckedBeforeAnySwap()
+    {
+        var state = Kit.Fresh();
+        var build = Path.Combine(Kit.StubData, "app", "Zalveno.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(build)!);
+        File.Copy(typeof(FactAttribute).Assembly.Location, build, true);
+        try
+        {
+            var offer = Updater.Look(state).Result!;
+            Assert.Equal(new Version(2, 9, 3), offer.Version);
+            Assert.Equal(new FileInfo(build).Length, offer.Size);
+            using var sha = SHA256.Create();
+            Assert.Equal(BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(build))).Replace("-", ""), offer.Sha256, ignoreCase: true);
+            Assert.Equal("this copy cannot replace itself", Updater.Install(state, offer).Result);
+        }
+        finally { File.Delete(build); }
+        Assert.Null(Updater.Look(state).Result);
+    }
+
+    // Job 9: what a second start's knock does: the running window comes back, restored, in front.
+    // The knock itself crosses processes, which Mono's named events do not (see the README).
+    [Fact]
+    public void KnockBringsTheRunningWindowBack()
+    {
+        var state = Kit.Fresh();
+        Ui.Run(async () =>
+        {
+            using var window = new MainWindow(state, _ => Task.CompletedTask);
+            window.Show();
+            window.WindowState = FormWindowState.Minimized;
+            window.Hide();
+            window.Surface("settings");
+            await Ui.Until(() => window.Visible && window.WindowState == FormWindowState.Normal, "the window back");
+            Assert.True(Kit.One<SettingsPanel>(window).Visible);
+        });
+    }
+}
