@@ -123,6 +123,22 @@ static class Kit
         return ids.Split('\n', StringSplitOptions.RemoveEmptyEntries);
     }
 
+    /// <summary>Words spoken into a WAV file by espeak-ng, for the stand-in microphone to play.</summary>
+    public static string Speech(string words)
+    {
+        var wav = Path.Combine(Path.GetTempPath(), "speech-" + Guid.NewGuid().ToString("N")[..6] + ".wav");
+        Process.Start(new ProcessStartInfo("espeak-ng", $"-s 130 -w \"{wav}\" \"{words}\"") { UseShellExecute = false })!.WaitForExit();
+        return wav;
+    }
+
+    /// <summary>Another program's window on the desk: xclock, until disposed.</summary>
+    public static Process Xclock()
+    {
+        var clock = Process.Start(new ProcessStartInfo("xclock") { UseShellExecute = false })!;
+        Assert.True(Wait(() => Windows("xclock").Length > 0, 15));
+        return clock;
+    }
+
     public static bool Wait(Func<bool> done, int seconds = 20)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
@@ -215,12 +231,12 @@ static class Ui
     }
 
     /// <summary>Answers the next dialog of this kind when it opens, from inside its own loop.</summary>
-    public static void OnDialog<T>(Action<T> answer) where T : Form
+    public static void OnDialog<T>(Action<T> answer, Func<T, bool>? which = null) where T : Form
     {
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
         {
-            if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible) is not { } form) return;
+            if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.Modal && (which?.Invoke(f) ?? true)) is not { } form) return;
             timer.Dispose();
             answer(form);
         };
