@@ -12,6 +12,11 @@ namespace Zalveno
         /// <summary>Kept for the callers; net48 bounds the connect only by the request's own timeout.</summary>
         public TimeSpan ConnectTimeout { get; set; } = Timeout.InfiniteTimeSpan;
 
+        // The pooled handler opens as many connections to a server as are asked for, where net48
+        // would hold a third request until one of two frees: the long poll and a chat's answer would
+        // then stop everything else.
+        public SocketsHttpHandler() => MaxConnectionsPerServer = int.MaxValue;
+
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             if (PooledConnectionLifetime != Timeout.InfiniteTimeSpan && request.RequestUri is { } uri)

@@ -60,6 +60,8 @@ static class Room
         res.StatusCode = 200;
         res.ContentType = "text/event-stream";
         res.SendChunked = true;
+        // The stream ends with its connection: a reader that stops early leaves nothing on it for the next request.
+        res.KeepAlive = false;
         async Task Emit(string evt, JsonNode data)
         {
             await res.OutputStream.WriteAsync(Encoding.UTF8.GetBytes($"event: {evt}\ndata: {data.ToJsonString()}\n\n"));

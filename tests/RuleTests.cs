@@ -1,0 +1,261 @@
+using System.Net;
+using System.Text;
+
+namespace Zalveno.Tests;
+
+/// <summary>The rules, branches and error paths the jobs rest on.</summary>
+public class RuleTests
+{
+    // Job 2: the sync merges by id, drops notes the server's complete list no longer holds, keeps a
+    // reminder made here that the server has not seen, and drops a synced one the server deleted.
+    [Fact]
+    public void SyncMergesAndRemoves()
+    {
+        var state = Kit.Fresh(out var cookie);
+        var kept = Kit.Post(cookie, "/api/notes", new JsonObject { ["text"] = "on the server" })!["note"]!["id"]!.GetValue<string>();
+        File.WriteAllText(Paths.Notes, "{\"id\":\"ngone\",\"text\":\"deleted elsewhere\"}\n{\"id\":\"" + kept + "\",\"text\":\"an older wording\"}\n");
+        File.WriteAllText(Paths.Reminders, "{\"id\":\"rmine\",\"text\":\"made here\"}\n{\"id\":\"rgone\",\"text\":\"deleted elsewhere\",\"synced\":true}\n");
+        using var server = new Server(state, 20);
+        var outcome = server.Sync().Result;
+        Assert.True(outcome.Ok);
+        Assert.Equal(1, outcome.New);
+        var notes = Mirror.Notes();
+        Assert.Equal("on the server", Read.Str(Assert.Single(notes), "text"));
+        Assert.Contains("ngone", File.ReadAllText(Path.Combine(Paths.Root, "notes-removed.jsonl")));
+        Assert.Equal(new[] { "rmine" }, Mirror.Reminders().Select(r => Read.Str(r, "id")));
+    }
+
+    // Job 2: a stale session is renewed with the saved account; a refused password stops asking and
+    // says to sign in again.
+    [Fact]
+    public void StaleSessionsSignBackInAndRefusalsStop()
+    {
+        var state = Kit.Fresh();
+        state.Cookie = "token=stale";
+        using (var server = new Server(state, 20))
+            Assert.Equal(200, server.TryGet("/api/me").Result.Code);
+        Assert.StartsWith("token=", File.ReadAllText(Paths.Session));
+        Assert.NotEqual("token=stale", state.Cookie);
+
+        state.Cookie = "token=stale";
+        state.Config.Password = "wrong";
+        using (var server = new Server(state, 20))
+        {
+            var outcome = server.Sync().Result;
+            Assert.True(outcome.Rejected);
+            Assert.Equal("the password on this PC was refused: sign in again", outcome.Error);
+        }
+        Assert.True(state.LoginRefused);
+        Assert.False(state.SignedIn);
+    }
+
+    // Job 2: a cloud that has spent its daily allowance is said so, and the timer waits half an hour
+    // before asking again.
+    [Fact]
+    public void SpentAllowanceIsSaidAndWaitedOut()
+    {
+        var state = Kit.Fresh();
+        var listener = new HttpListener();
+        int port = 5300 + new Random().Next(600);
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        int asked = 0;
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                if (ctx.Request.Url!.AbsolutePath == "/api/sync") Interlocked.Increment(ref asked);
+                var body = Encoding.UTF8.GetBytes("{\"error\":\"KV list() limit exceeded for the day\",\"code\":\"kv_list_limit\"}");
+                ctx.Response.StatusCode = 503;
+                ctx.Response.OutputStream.Write(body, 0, body.Length);
+                ctx.Response.Close();
+            }
+        });
+        try
+        {
+            state.Config.Server = $"http://127.0.0.1:{port}";
+            Ui.Run(async () =>
+            {
+                using var window = new Form();
+                _ = window.Handle;
+                TrayContext.Window = window;
+                using var tray = new TrayContext(state);
+                await Ui.Until(() => state.QuotedOut, "the allowance spent");
+                Assert.Equal("the cloud has used up its daily allowance for looking up the archive", state.ServerError);
+                await Task.Delay(3000);
+                await tray.SyncAsync(false);
+                int before = asked;
+                await tray.SyncAsync(false);
+                Assert.Equal(before, asked);
+                Assert.Equal("the cloud's daily allowance for looking up the archive is spent; trying again every 30 minutes", state.ServerError);
+                await tray.SyncAsync(true);
+                Assert.True(asked > before);
+                TrayContext.Window = null;
+            });
+        }
+        finally { listener.Stop(); }
+    }
+
+    // Job 6: with the cloud out of reach, the briefing is made from this PC's copy, and says so.
+    [Fact]
+    public void BriefingFallsBackToThisPcsCopy()
+    {
+        Kit.Fresh();
+        File.WriteAllText(Paths.Reminders, $"{{\"id\":\"r1\",\"text\":\"late\",\"due\":{Kit.Now - 3 * 86_400_000L}}}\n{{\"id\":\"r2\",\"text\":\"someday\"}}\n");
+        var said = MorningBriefing.MaybeRaise("http://127.0.0.1:9", "token=x", 0, _ => { }, force: true).Result;
+        Assert.StartsWith("Good morning. You have 1 overdue, 1 open task - from this machine's copy, synced a minute ago", said);
+        Assert.EndsWith("the cloud could not answer.", said);
+        Assert.Null(MorningBriefing.MaybeRaise("http://127.0.0.1:9", "", 0, _ => { }, force: true).Result);
+    }
+
+    // Job 10: the user's clock: a wall time goes to milliseconds and back unchanged, and how a due
+    // time reads agrees with the Today page's day groups.
+    [Fact]
+    public void TheClockRoundTripsAndReadsLikeTheGroups()
+    {
+        foreach (var local in new[] { When.Today.AddHours(18), When.Today.AddDays(1).AddMinutes(1), When.Today.AddDays(3).AddHours(7.5), new DateTime(2027, 7, 1, 12, 0, 0) })
+            Assert.Equal(local, When.Local(When.Ms(local)));
+        JsonNode Due(DateTime at) => new JsonObject { ["due"] = When.Ms(at) };
+        var lateTonight = When.Today.AddHours(23).AddMinutes(59);
+        var earlyTomorrow = When.Today.AddDays(1).AddMinutes(1);
+        Assert.Equal((0, "today 23:59"), (TodayPanel.DaysFromToday(Due(lateTonight)), When.Due(When.Ms(lateTonight))));
+        Assert.Equal((1, "tomorrow 00:01"), (TodayPanel.DaysFromToday(Due(earlyTomorrow)), When.Due(When.Ms(earlyTomorrow))));
+        Assert.Equal(When.Today.AddDays(3).ToString("dddd") + " 07:30", When.Due(When.Ms(When.Today.AddDays(3).AddHours(7.5))));
+        Assert.Equal("5 min ago", When.Ago(Kit.Now - 5 * 60_000 - 1000));
+        Assert.Equal("", When.Ago(0));
+    }
+
+    // Job 16: a repeat key reads in the words people use; an unknown shape reads as the key.
+    [Fact]
+    public void RepeatKeysReadAsWords()
+    {
+        Assert.Equal("every other week", Repeats.Words("every:2:w"));
+        Assert.Equal("every 2 hours", Repeats.Words("every:2:h"));
+        Assert.Equal("every day", Repeats.Words("every:1:d"));
+        Assert.Equal("every Sunday and Saturday", Repeats.Words("on:0,6"));
+        Assert.Equal("every Monday, Wednesday and Friday", Repeats.Words("on:1,3,5"));
+        Assert.Equal("on:9", Repeats.Words("on:9"));
+        Assert.Equal("", Repeats.Words("none"));
+    }
+
+    // Jobs 10 and 11: the server's refusals are said in words.
+    [Fact]
+    public void ServerErrorsAreSaidInWords()
+    {
+        Assert.Equal("the cloud has used up its daily allowance for looking up your archive, so it cannot list it right now",
+            ServerError.Read("{\"error\":\"KV list() limit exceeded\"}", 503));
+        Assert.Equal("the server made an error and gave no reason", ServerError.Read("{\"error\":\"internal error\"}", 500));
+        Assert.Equal("that reminder is no longer there", ServerError.Read("  ", 404));
+        Assert.Equal("the server said 418", ServerError.Read("", 418));
+        Assert.Equal(new string('x', 140) + "...", ServerError.Read(new string('x', 300), 502));
+        Assert.True(ServerError.IsQuotaExhausted("the daily allowance is spent", 503));
+        Assert.False(ServerError.IsQuotaExhausted("the daily allowance is spent", 200));
+    }
+
+    // Job 10: a read-along answer that comes back after the box was cleared is dropped.
+    [Fact]
+    public void StaleReadAlongAnswersAreDropped()
+    {
+        var state = Kit.Fresh();
+        Ui.Run(async () =>
+        {
+            var today = new TodayPanel(state, (_, _) => { });
+            using var form = Kit.Host(today);
+            var add = Kit.Box(form, "Add a reminder or to-do");
+            var said = Kit.One<Label>(form, l => l.Height == 26);
+            add.Text = "call mum tomorrow 6pm";
+            await Ui.Until(() => said.Text.Contains("18:00"), "the read-along");
+            add.Text = "ring the bank friday";
+            var ask = typeof(TodayPanel).GetMethod("ReadAlong", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            var late = (Task)ask.Invoke(today, null)!;
+            add.Text = "";
+            await late;
+            await Task.Delay(600);
+            Assert.Equal("", said.Text);
+        });
+    }
+
+    // Jobs 10 and 11: without the server, Today and Notes show this PC's copy, and say so.
+    [Fact]
+    public void OfflineThePagesShowThisPcsCopy()
+    {
+        var state = Kit.Fresh();
+        File.WriteAllText(Paths.Reminders, $"{{\"id\":\"r1\",\"text\":\"buy milk today\",\"due\":{Kit.Now + 3_600_000}}}\n{{\"id\":\"r2\",\"text\":\"finished\",\"done\":true}}\n");
+        File.WriteAllText(Paths.Notes, "{\"id\":\"n1\",\"text\":\"milk is in the fridge\",\"ts\":5}\n{\"id\":\"n2\",\"text\":\"the car\",\"ts\":6}\n");
+        state.Config.Server = "http://127.0.0.1:9";
+        Ui.Run(async () =>
+        {
+            var today = new TodayPanel(state, (_, _) => { });
+            using (var form = Kit.Host(today))
+            {
+                await today.Reload();
+                Assert.Contains("No connection. This is this PC's own copy.", Kit.Texts(form));
+                Assert.Equal(new[] { "buy milk today" }, Kit.All(form).OfType<RemRow>().Select(r => r.Text));
+            }
+            var notes = new NotesPanel(state, _ => { }, (_, _) => { });
+            using (var form = Kit.Host(notes))
+            {
+                Kit.One<InputBox>(form, b => !b.Box.Multiline).Box.Text = "MILK buy";
+                await notes.Reload();
+                Assert.StartsWith("offline: 1 from this PC's copy", Kit.Texts(form).Split('\n').First(t => t.StartsWith("offline")));
+                Assert.Equal("buy milk today", Kit.One<NoteCard>(form).Text);
+            }
+        });
+    }
+
+    // Job 3: the hotkey's words read as modifiers and a key, with spaces and case forgiven.
+    [Fact]
+    public void HotkeyWordsReadAsKeys()
+    {
+        Assert.Equal((0x0006u, 0x7Cu), HotkeySink.Parse(" Ctrl + Shift + F13 "));
+        Assert.Equal((0x0003u, (uint)'K'), HotkeySink.Parse("k"));
+        Assert.Equal((0x0009u, 0x20u), HotkeySink.Parse("alt+win+space"));
+        Assert.Equal((0x0003u, 0x4Cu), HotkeySink.Parse("+"));
+    }
+
+    // Job 12: only words that ask this PC for something, about an app that is open, are done here.
+    [Fact]
+    public void ThisPcTakesOnlyWhatItCanDo()
+    {
+        Assert.Null(PcControl.Try("show me my notes"));
+        Assert.Null(PcControl.Try("close the spotify app"));
+        Assert.Equal((false, "That is not something this PC can do by itself."), PcControl.Run("what is the time"));
+        Assert.True(PcControl.Nearly("spotfy", "spotify"));
+        Assert.True(PcControl.Nearly("sptoify", "spotify"));
+        Assert.False(PcControl.Nearly("notepad", "spotify"));
+    }
+
+    // Job 15: the microphone test shows the meter while it listens, and says it heard something.
+    [Fact]
+    public void MicrophoneTestShowsTheMeter()
+    {
+        var state = Kit.Fresh();
+        Environment.SetEnvironmentVariable("ZALVENO_MIC_WAV", Kit.Speech("one two three four five six seven eight"));
+        Ui.Run(async () =>
+        {
+            var settings = new SettingsPanel(state);
+            using var form = Kit.Host(settings, 900, 900);
+            settings.ReloadNow();
+            Kit.Button(form, "Test").PerformClick();
+            await Ui.Until(() => Kit.Texts(form).Contains("Say something:  ▮"), "the meter");
+            await Ui.Until(() => Kit.Texts(form).Contains("That one hears you."), "the verdict", 10);
+        });
+        Environment.SetEnvironmentVariable("ZALVENO_MIC_WAV", null);
+    }
+
+    // Job 14: where you are: sharing finds the place and says it; stopping forgets it.
+    [Fact]
+    public void SharingThePlaceFindsItAndStoppingForgetsIt()
+    {
+        var state = Kit.Fresh();
+        Where.SetShare(state, true).Wait();
+        Assert.Equal(Where.State.Found, Where.Now);
+        Assert.Equal("Atlantic/Reykjavik", Where.Zone);
+        Assert.StartsWith("Near Reykjavík. ", Where.Words());
+        Where.SetShare(state, false).Wait();
+        Assert.Equal("", Where.Zone);
+        Assert.Equal("This PC does not use its location.", Where.Words());
+        Assert.Contains("\"share\":false", File.ReadAllText(Path.Combine(Paths.Root, "where.json")));
+    }
+}
