@@ -18,7 +18,6 @@ internal sealed class InputBox : Control
             BackColor = Theme.Card,
             ForeColor = Theme.Ink,
             Font = Theme.Font(size),
-            ScrollBars = multiline ? ScrollBars.Vertical : ScrollBars.None,
         };
         DoubleBuffered = true;
         BackColor = Theme.Bg;

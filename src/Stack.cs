@@ -50,20 +50,29 @@ internal sealed class Stack : Panel
         try
         {
             SuspendLayout();
-            int width = Math.Max(40, ClientSize.Width);
-            int y = 0, top = AutoScrollPosition.Y;
-            foreach (Control c in Controls)
-            {
-                int h = c is IFit fit ? fit.FitHeight(width) : c.Height;
-                c.SetBounds(0, top + y, width, h);
-                y += h + _gap;
-            }
-            _content = Math.Max(0, y - _gap);
+            int width = Math.Max(40, Width);
+            _content = Place(width);
+            // Rows that do not all fit leave room for the scroll bar, so the list never scrolls sideways.
+            if (_content > Height)
+                _content = Place(Math.Max(40, width - SystemInformation.VerticalScrollBarWidth));
             AutoScrollMinSize = new Size(0, _content);
             ResumeLayout(false);
             foreach (Control c in Controls) c.Invalidate();
         }
         finally { _laying = false; }
+    }
+
+    /// <summary>Stacks the rows at this width; returns how tall they stand.</summary>
+    private int Place(int width)
+    {
+        int y = 0, top = AutoScrollPosition.Y;
+        foreach (Control c in Controls)
+        {
+            int h = c is IFit fit ? fit.FitHeight(width) : c.Height;
+            c.SetBounds(0, top + y, width, h);
+            y += h + _gap;
+        }
+        return Math.Max(0, y - _gap);
     }
 
     /// <summary>Shows the end of the list.</summary>

@@ -244,4 +244,27 @@ public class TrayTests
             Assert.True(Kit.One<SettingsPanel>(window).Visible);
         });
     }
+
+    // Jobs 3 and 11: the window's keys open the notes search and a new note, and closing the window
+    // only hides it, saying so once.
+    [Fact]
+    public void WindowKeysAndClosing()
+    {
+        var state = Kit.Fresh();
+        Ui.Run(async () =>
+        {
+            using var tray = new TrayContext(state);
+            using var window = new MainWindow(state, _ => Task.CompletedTask);
+            state.MainWindow = window;
+            window.Show();
+            Kit.Key(window, Keys.Control | Keys.N);
+            Assert.True(Kit.One<NotesPanel>(window).Visible);
+            Assert.True(Kit.One<InputBox>(Kit.One<NotesPanel>(window), b => b.Box.Multiline).Parent!.Visible);
+            window.Close();
+            await Ui.Until(() => !window.Visible, "the window hidden");
+            Assert.False(window.IsDisposed);
+            Assert.True(File.Exists(Path.Combine(Paths.Root, "told-tray.txt")));
+            state.KeepRunning = false;
+        });
+    }
 }
