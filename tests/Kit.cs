@@ -40,7 +40,10 @@ static class Kit
 
     public static AppState Fresh(out string cookie)
     {
-        if (Directory.Exists(Paths.Root)) Directory.Delete(Paths.Root, true);
+        // A tray from the test before may still be finishing a sync into the folder.
+        for (int i = 0; Directory.Exists(Paths.Root); i++)
+            try { Directory.Delete(Paths.Root, true); }
+            catch (IOException) when (i < 50) { Thread.Sleep(100); }
         var (user, c) = Account();
         SignedIn(Paths.Root, user, c);
         cookie = c;
