@@ -135,7 +135,7 @@ internal sealed class Bubble : Control, IFit
     public void Settle(string text = null) { _btns.Clear(); _quiet = text is not null; Set(text ?? _text); }
 
     /// <summary>A line under the message, in the colour given: what became of it.</summary>
-    public void Note(string text, Color colour) { _note = (text, colour); Invalidate(); }
+    public void Note(string text, Color colour) { _note = (text, colour); (Parent as Stack)?.Relayout(); Invalidate(); }
 
     // ----- text → pieces, with a copy button on every code block -----
 

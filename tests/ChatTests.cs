@@ -147,8 +147,8 @@ public class ChatTests
         });
     }
 
-    // Job 12: the offers under an answer: options send their words, Change opens the reminder, and
-    // money offers to show it.
+    // Job 12: the offers under an answer: options send their words, Change opens the reminder, a
+    // kept fact moves, and money offers to show it.
     [Fact]
     public void OffersUnderAnAnswerAct()
     {
@@ -170,6 +170,14 @@ public class ChatTests
             Ui.OnDialog<EditReminderForm>(f => { changed = true; f.Close(); });
             await Press(Last(chat), "Change");
             Assert.True(changed);
+
+            Say(chat, "my sister is called Ana");
+            await Ui.Until(() => Last(chat).ButtonLabels.Contains("Move"), "the fact kept");
+            var fact = Last(chat);
+            await Press(fact, "Move");
+            Kit.OpenMenu().Items.Cast<ToolStripItem>().First(i => i.Text == "Other").PerformClick();
+            await Ui.Until(() => Kit.Field<(string, Color)?>(fact, "_note")?.Item1 == "Moved to Other.", "the move said");
+            Assert.Equal("Other", Read.Str(Kit.Get(cookie, "/api/profile")!["facts"]![0], "area"));
 
             Say(chat, "my balance is $60");
             await Ui.Until(() => Last(chat).ButtonLabels.Contains("See it"), "the money offer");

@@ -173,6 +173,11 @@ static class Kit
     public static void Click(Control c, int x, int y) =>
         typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, [new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)]);
 
+    /// <summary>The shortcut menu on screen, found through the list Mono's ToolStripManager keeps.</summary>
+    public static ContextMenuStrip OpenMenu() =>
+        ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!)
+            .Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+
     public static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.GetValue(o);
 
