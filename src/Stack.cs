@@ -29,18 +29,17 @@ internal sealed class Stack : Panel
         var old = Controls.Cast<Control>().ToList();
         Controls.Clear();
         foreach (var c in old) if (!keep.Contains(c)) c.Dispose();
-        Controls.AddRange(keep.ToArray());
+        // Laid out once, below, rather than once for every row added.
+        _laying = true;
+        try { Controls.AddRange(keep.ToArray()); }
+        finally { _laying = false; }
         ResumeLayout(false);
         Relayout();
         AutoScrollPosition = new Point(0, snap ? 0 : at);
     }
 
-    /// <summary>One more row at the end.</summary>
-    public void Append(Control row)
-    {
-        Controls.Add(row);
-        Relayout();
-    }
+    /// <summary>One more row at the end; adding it lays the list out.</summary>
+    public void Append(Control row) => Controls.Add(row);
 
     /// <summary>Places every row again, for when one has changed its height.</summary>
     public void Relayout()

@@ -248,7 +248,7 @@ public class WindowTests
     public void SettingsSaveAndRestore()
     {
         var state = Kit.Fresh(out var cookie);
-        var backup = Path.Combine(Kit.NewHome() + ".jsonl");
+        var backup = Kit.NewHome() + ".jsonl";
         File.WriteAllText(backup, "{\"kind\":\"meta\"}\n{\"kind\":\"note\",\"id\":\"nrestored1\",\"text\":\"from an old backup\",\"ts\":1}\n");
         Ui.Run(async () =>
         {

@@ -136,7 +136,7 @@ static class Room
                 }
                 else await Say(back == null ? "This PC did not fetch the page." : $"That page could not be fetched ({status}). {Cut(page, 120)}");
             }
-            else act = Act(u, text, zone, c.Body?["chat"]?.GetValue<string>() ?? "");
+            else act = Act(u, text, zone);
 
             if (act != null) await Emit("action", act);
             else if (said.Length == 0 && !stopped)
@@ -177,7 +177,7 @@ static class Room
 
     /// <summary>What the words ask to be kept: a note, money, a fact, or a reminder; an action with its
     /// undo, or a question with options. Null when they ask for none of these.</summary>
-    static JsonObject? Act(User u, string text, TimeZoneInfo zone, string chat)
+    static JsonObject? Act(User u, string text, TimeZoneInfo zone)
     {
         lock (Store.Gate)
         {
