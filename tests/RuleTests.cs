@@ -153,6 +153,29 @@ public class RuleTests
         Assert.False(ServerError.IsQuotaExhausted("the daily allowance is spent", 200));
     }
 
+    // Job 10: a repeating reminder that is done rolls on to its next time, and undo puts it back.
+    [Fact]
+    public void DoneRepeatingRemindersRollOn()
+    {
+        var state = Kit.Fresh(out var cookie);
+        var due = When.Ms(When.Today.AddHours(7));
+        var id = Kit.Reminder(state, cookie, "take the pills", due, "daily");
+        var snacks = new List<(string Text, Func<Task>? Undo)>();
+        Ui.Run(async () =>
+        {
+            var today = new TodayPanel(state, (t, u) => snacks.Add((t, u)));
+            using var form = Kit.Host(today);
+            await today.Reload();
+            await today.Finish(Kit.Open(cookie, id)!);
+            var next = When.Ms(When.Today.AddDays(1).AddHours(7));
+            Assert.Equal("Done. Next: " + When.Due(next), snacks.Last().Text);
+            Assert.Equal(next, Read.Long(Kit.Open(cookie, id), "due"));
+            Assert.False(Read.Bool(Kit.Open(cookie, id), "done"));
+            await snacks.Last().Undo!();
+            Assert.Equal(due, Read.Long(Kit.Open(cookie, id), "due"));
+        });
+    }
+
     // Job 10: a read-along answer that comes back after the box was cleared is dropped.
     [Fact]
     public void StaleReadAlongAnswersAreDropped()

@@ -242,6 +242,63 @@ public class WindowTests
         });
     }
 
+    // Job 14: a history entry's amount is changed, a fact is forgotten and put back, and one is moved to the notes.
+    [Fact]
+    public void ProfileChangesForgetsAndMovesToNotes()
+    {
+        var state = Kit.Fresh(out var cookie);
+        Kit.Post(cookie, "/api/money", new JsonObject { ["add"] = new JsonObject { ["kind"] = "set", ["amount"] = "100" } });
+        Kit.Post(cookie, "/api/money", new JsonObject { ["add"] = new JsonObject { ["kind"] = "spend", ["amount"] = "20", ["why"] = "books" } });
+        Kit.Post(cookie, "/api/profile", new JsonObject { ["add"] = new JsonObject { ["area"] = "Likes", ["text"] = "Likes jazz" } });
+        Kit.Post(cookie, "/api/profile", new JsonObject { ["add"] = new JsonObject { ["area"] = "Work", ["text"] = "Works on Fridays from home" } });
+        var snacks = new Snacks();
+        Ui.Run(async () =>
+        {
+            var profile = new ProfilePanel(state, _ => { }, (t, u) => snacks.Add(t, u));
+            using var form = Kit.Host(profile);
+            await profile.Reload(true);
+            ProfRow Row(string text) => Kit.One<ProfRow>(form, r => r.Text == text);
+
+            Kit.Click(Row("Books"), 100, 10);
+            Ui.OnDialog<AskForm>(ask => { Kit.All(ask).OfType<InputBox>().First().Box.Text = "25"; Kit.Button(ask, "Save").PerformClick(); });
+            Kit.Button(Row("Books"), "Change").PerformClick();
+            await Ui.Until(() => Kit.Texts(form).Contains("Money: $75. "), "the changed amount");
+
+            Kit.Click(Row("Likes jazz"), 100, 10);
+            Kit.Button(Row("Likes jazz"), "Delete").PerformClick();
+            await Ui.Until(() => snacks.Said("Forgotten"), "the fact forgotten");
+            Assert.DoesNotContain("jazz", Kit.Get(cookie, "/api/profile")!.ToJsonString());
+            await snacks.Undo("Forgotten")();
+            Assert.Contains("jazz", Kit.Get(cookie, "/api/profile")!.ToJsonString());
+
+            Kit.Click(Row("Works on Fridays from home"), 100, 10);
+            Kit.Button(Row("Works on Fridays from home"), "Move").PerformClick();
+            Kit.OpenMenu().Items.Cast<ToolStripItem>().First(i => i.Text == "Notes").PerformClick();
+            await Ui.Until(() => snacks.Said("Moved to Notes"), "the move");
+        });
+        Assert.Equal("Works on Fridays from home", Read.Str(Kit.Get(cookie, "/api/search?q=fridays")!["results"]![0], "text"));
+    }
+
+    // Job 13: a chat is renamed through its menu.
+    [Fact]
+    public void AChatIsRenamed()
+    {
+        var state = Kit.Fresh(out var cookie);
+        Ui.Run(async () =>
+        {
+            using (var s = new Server(state, 20))
+                await s.PostStream("/api/room", new JsonObject { ["text"] = "holiday plans", ["chat"] = "choliday", ["turn"] = "t1" }.ToJsonString(), (_, _) => Task.CompletedTask);
+            var list = new ChatList(state, (_, _) => { });
+            using var form = Kit.Host(list, 260);
+            await list.Reload();
+            var menu = Kit.Field<Func<ContextMenuStrip>>(Kit.One<ChatRow>(form), "_menu")();
+            Ui.OnDialog<AskForm>(ask => { Kit.All(ask).OfType<InputBox>().First().Box.Text = "Summer in Lisbon"; Kit.Button(ask, "Save").PerformClick(); });
+            menu.Items.Cast<ToolStripItem>().First(i => i.Text == "Rename…").PerformClick();
+            await Ui.Until(() => Kit.One<ChatRow>(form).Text == "Summer in Lisbon", "the new name");
+        });
+        Assert.Contains("Summer in Lisbon", Kit.Get(cookie, "/api/chats")!.ToJsonString());
+    }
+
     // Job 15: Settings saves the persona and the briefing hour, shows this computer's status, and
     // restores a backup from a file after saying what it would add.
     [Fact]
