@@ -23,6 +23,9 @@ internal sealed class InputBox : Control
         BackColor = Theme.Bg;
         Cursor = Cursors.IBeam;
         SetStyle(ControlStyles.ResizeRedraw, true);
+        // The frame itself never takes the keys: Tab goes straight to the words.
+        SetStyle(ControlStyles.Selectable, false);
+        TabStop = false;
         Controls.Add(Box);
         // The outline lights up while the words have the focus.
         Box.GotFocus += (_, _) => Invalidate();
