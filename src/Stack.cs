@@ -134,8 +134,15 @@ internal sealed class GroupHead : Control, IFit
     public int FitHeight(int width) => 34;
 
     /// <summary>Where the link is painted, so a click can be matched to it.</summary>
-    private Rectangle Link => _run is null ? Rectangle.Empty
-        : new Rectangle(Width - TextRenderer.MeasureText(_action, Theme.Font(9.5f)).Width - 8, 8, TextRenderer.MeasureText(_action, Theme.Font(9.5f)).Width + 4, 24);
+    private Rectangle Link
+    {
+        get
+        {
+            if (_run is null) return Rectangle.Empty;
+            int w = TextRenderer.MeasureText(_action, Theme.Font(9.5f)).Width;
+            return new Rectangle(Width - w - 8, 8, w + 4, 24);
+        }
+    }
 
     protected override void OnMouseMove(MouseEventArgs e)
     {

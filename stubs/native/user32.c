@@ -20,20 +20,26 @@ static int failed;
 
 static int quiet(Display *d, XErrorEvent *e) { (void)d; (void)e; failed = 1; return 0; }
 
-/* The display, opened once; every call runs with errors caught, so a window that has gone is
- * answered as gone instead of ending the process. */
+/* The display, opened once; every call runs under the lock with errors caught, so a window that
+ * has gone is answered as gone instead of ending the process. */
+static XErrorHandler was;
+
 static Display *begin(void) {
     pthread_mutex_lock(&gate);
     if (!shown) shown = XOpenDisplay(NULL);
     if (!shown) { pthread_mutex_unlock(&gate); return NULL; }
     failed = 0;
+    was = XSetErrorHandler(quiet);
     return shown;
 }
 
-static void end(XErrorHandler was) {
+/* Ends the call; true when no X error came of it. */
+static int end(void) {
     XSync(shown, False);
+    int ok = !failed;
     XSetErrorHandler(was);
     pthread_mutex_unlock(&gate);
+    return ok;
 }
 
 static unsigned char *property(Display *d, Window w, const char *name, Atom type, unsigned long *count) {
@@ -52,73 +58,62 @@ static long wm_state(Display *d, Window w) {
 }
 
 int EnumWindows(Each each, intptr_t l) {
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     Window root, parent, *kids = NULL; unsigned int n = 0;
     XQueryTree(d, DefaultRootWindow(d), &root, &parent, &kids, &n);
     /* Topmost first, as Windows lists them; the list is taken before anyone is called back. */
     Window *list = calloc(n ? n : 1, sizeof(Window));
     for (unsigned int i = 0; i < n; i++) list[i] = kids[n - 1 - i];
     if (kids) XFree(kids);
-    end(was);
+    end();
     for (unsigned int i = 0; i < n; i++) if (!each((intptr_t)list[i], l)) break;
     free(list);
     return 1;
 }
 
 int IsWindow(intptr_t h) {
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     XWindowAttributes a;
-    int ok = XGetWindowAttributes(d, (Window)h, &a) && !failed;
-    end(was);
-    return ok && !failed;
+    int ok = XGetWindowAttributes(d, (Window)h, &a);
+    return end() && ok;
 }
 
 /* Shown on the desk: mapped, or minimised, which Windows still counts as visible. */
 int IsWindowVisible(intptr_t h) {
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     XWindowAttributes a;
-    int ok = XGetWindowAttributes(d, (Window)h, &a) && !failed;
-    int visible = ok && (a.map_state == IsViewable || wm_state(d, (Window)h) == IconicState);
-    end(was);
-    return visible && !failed;
+    int visible = XGetWindowAttributes(d, (Window)h, &a) && (a.map_state == IsViewable || wm_state(d, (Window)h) == IconicState);
+    return end() && visible;
 }
 
 int IsIconic(intptr_t h) {
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     int iconic = wm_state(d, (Window)h) == IconicState;
-    end(was);
-    return iconic && !failed;
+    return end() && iconic;
 }
 
 /* GW_OWNER (4) is the window this one is transient for. */
 intptr_t GetWindow(intptr_t h, uint32_t cmd) {
     if (cmd != 4) return 0;
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     Window owner = 0;
     if (!XGetTransientForHint(d, (Window)h, &owner)) owner = 0;
-    end(was);
-    return failed ? 0 : (intptr_t)owner;
+    return end() ? (intptr_t)owner : 0;
 }
 
 /* GWL_EXSTYLE (-20): WS_EX_TOOLWINDOW (0x80) for popups and palettes. */
 int GetWindowLong(intptr_t h, int index) {
     if (index != -20) return 0;
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     XWindowAttributes a;
     int tool = 0;
-    if (XGetWindowAttributes(d, (Window)h, &a) && !failed) {
+    if (XGetWindowAttributes(d, (Window)h, &a)) {
         tool = a.override_redirect;
         unsigned long n = 0;
         Atom *types = (Atom *)property(d, (Window)h, "_NET_WM_WINDOW_TYPE", XA_ATOM, &n);
@@ -129,8 +124,7 @@ int GetWindowLong(intptr_t h, int index) {
         }
         if (types) XFree(types);
     }
-    end(was);
-    return tool ? 0x80 : 0;
+    return end() && tool ? 0x80 : 0;
 }
 
 /* UTF-8 into the caller's UTF-16 buffer of n units; returns the units written. */
@@ -152,9 +146,8 @@ static int widen(const char *s, uint16_t *out, int n) {
 }
 
 int GetWindowTextW(intptr_t h, uint16_t *s, int n) {
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     int k = 0;
     char *title = (char *)property(d, (Window)h, "_NET_WM_NAME", XInternAtom(d, "UTF8_STRING", False), NULL);
     if (title) { k = widen(title, s, n); XFree(title); }
@@ -163,14 +156,12 @@ int GetWindowTextW(intptr_t h, uint16_t *s, int n) {
         if (XFetchName(d, (Window)h, &name) && name) { k = widen(name, s, n); XFree(name); }
         else if (n > 0) s[0] = 0;
     }
-    end(was);
-    return failed ? 0 : k;
+    return end() ? k : 0;
 }
 
 int GetClassNameW(intptr_t h, uint16_t *s, int n) {
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     int k = 0;
     XClassHint hint = { 0 };
     if (XGetClassHint(d, (Window)h, &hint)) {
@@ -178,24 +169,22 @@ int GetClassNameW(intptr_t h, uint16_t *s, int n) {
         if (hint.res_name) XFree(hint.res_name);
         if (hint.res_class) XFree(hint.res_class);
     } else if (n > 0) s[0] = 0;
-    end(was);
-    return failed ? 0 : k;
+    return end() ? k : 0;
 }
 
 /* The owning process, from _NET_WM_PID; the thread id answered is the process's. */
 uint32_t GetWindowThreadProcessId(intptr_t h, uint32_t *pid) {
-    XErrorHandler was = XSetErrorHandler(quiet);
-    Display *d = begin();
     uint32_t found = 0;
+    Display *d = begin();
     if (d) {
         unsigned long n = 0;
         unsigned char *p = property(d, (Window)h, "_NET_WM_PID", XA_CARDINAL, &n);
         if (p && n > 0) found = (uint32_t)((unsigned long *)p)[0];
         if (p) XFree(p);
-        end(was);
-    } else XSetErrorHandler(was);
-    if (pid) *pid = failed ? 0 : found;
-    return failed ? 0 : found;
+        if (!end()) found = 0;
+    }
+    if (pid) *pid = found;
+    return found;
 }
 
 static void client_message(Display *d, Window w, const char *type, long a0, long a1) {
@@ -213,12 +202,10 @@ static void client_message(Display *d, Window w, const char *type, long a0, long
 int PostMessage(intptr_t h, uint32_t message, intptr_t w, intptr_t l) {
     (void)w; (void)l;
     if (message != 0x10) return 1;
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     client_message(d, (Window)h, "WM_PROTOCOLS", (long)XInternAtom(d, "WM_DELETE_WINDOW", False), CurrentTime);
-    end(was);
-    return !failed;
+    return end();
 }
 
 static void set_state(Display *d, Window w, long state) {
@@ -230,9 +217,8 @@ static void set_state(Display *d, Window w, long state) {
 /* SW_MINIMIZE (6) puts the window away; SW_RESTORE (9) and the others bring it back. With no
  * window manager to ask, the state is kept on the window itself, as one would keep it. */
 int ShowWindowAsync(intptr_t h, int how) {
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     int before = wm_state(d, (Window)h) != IconicState;
     if (how == 6 || how == 2 || how == 7 || how == 11) {
         XIconifyWindow(d, (Window)h, DefaultScreen(d));
@@ -242,19 +228,17 @@ int ShowWindowAsync(intptr_t h, int how) {
         XMapRaised(d, (Window)h);
         set_state(d, (Window)h, NormalState);
     }
-    end(was);
+    end();
     return before;
 }
 
 int SetForegroundWindow(intptr_t h) {
-    XErrorHandler was = XSetErrorHandler(quiet);
     Display *d = begin();
-    if (!d) { XSetErrorHandler(was); return 0; }
+    if (!d) return 0;
     XRaiseWindow(d, (Window)h);
     XSetInputFocus(d, (Window)h, RevertToParent, CurrentTime);
     client_message(d, (Window)h, "_NET_ACTIVE_WINDOW", 1, CurrentTime);
-    end(was);
-    return !failed;
+    return end();
 }
 
 /* What Mono answers on its own, answered the same. */
