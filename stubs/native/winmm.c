@@ -104,33 +104,45 @@ static void tell(Device *d, uint32_t message, Header *h) {
     else if (kind == 0x30000 && d->callback) ((Function)d->callback)(d->handle, message, d->instance, h);
 }
 
-/* The WAV's samples, at the rate and channels asked for; none when there is no usable file. */
-static void load(Device *d) {
-    free(d->samples); d->samples = NULL; d->count = d->at = 0;
+/* The samples of the 16-bit PCM WAV file ZALVENO_MIC_WAV names, with its format and its length in
+ * frames; NULL when there is no usable file. The ole32 stand-in takes its endpoint's mix format from
+ * here too. */
+int16_t *mic_wav(Format *format, size_t *frames) {
     const char *path = getenv("ZALVENO_MIC_WAV");
     FILE *f = path && *path ? fopen(path, "rb") : NULL;
-    if (!f) return;
+    if (!f) return NULL;
     unsigned char head[12], chunk[8];
-    int channels = 0, rate = 0, bits = 0;
-    int16_t *pcm = NULL; size_t frames = 0;
+    int16_t *pcm = NULL;
+    memset(format, 0, sizeof *format);
+    *frames = 0;
     if (fread(head, 1, 12, f) == 12 && !memcmp(head, "RIFF", 4) && !memcmp(head + 8, "WAVE", 4)) {
         while (fread(chunk, 1, 8, f) == 8) {
             uint32_t len = chunk[4] | chunk[5] << 8 | chunk[6] << 16 | (uint32_t)chunk[7] << 24;
             if (!memcmp(chunk, "fmt ", 4)) {
-                unsigned char fmt[16] = { 0 };
-                if (fread(fmt, 1, len < 16 ? len : 16, f) < 16) break;
+                /* The chunk's first 16 bytes are the Format, little-endian as this machine is. */
+                if (len < 16 || fread(format, 1, 16, f) < 16) break;
                 if (len > 16) fseek(f, len - 16, SEEK_CUR);
-                if ((fmt[0] | fmt[1] << 8) != 1) break;
-                channels = fmt[2] | fmt[3] << 8; rate = fmt[4] | fmt[5] << 8 | fmt[6] << 16; bits = fmt[14] | fmt[15] << 8;
-            } else if (!memcmp(chunk, "data", 4) && bits == 16 && channels > 0) {
+                if (format->formatTag != 1) break;
+            } else if (!memcmp(chunk, "data", 4) && format->bitsPerSample == 16 && format->channels > 0) {
                 pcm = malloc(len ? len : 2);
-                frames = fread(pcm, 1, len, f) / (2 * channels);
+                *frames = fread(pcm, 1, len, f) / (2 * format->channels);
                 break;
             } else fseek(f, len + (len & 1), SEEK_CUR);
         }
     }
     fclose(f);
-    if (!pcm || !frames || rate <= 0) { free(pcm); return; }
+    if (!pcm || !*frames || format->samplesPerSec <= 0) { free(pcm); return NULL; }
+    return pcm;
+}
+
+/* The WAV's samples, at the rate and channels asked for; none when there is no usable file. */
+static void load(Device *d) {
+    free(d->samples); d->samples = NULL; d->count = d->at = 0;
+    Format wav;
+    size_t frames;
+    int16_t *pcm = mic_wav(&wav, &frames);
+    if (!pcm) return;
+    int channels = wav.channels, rate = wav.samplesPerSec;
     int want = d->format.samplesPerSec, out = d->format.channels;
     size_t n = (size_t)((double)frames * want / rate);
     d->samples = malloc(n * out * sizeof(int16_t) + 2);
