@@ -4,25 +4,25 @@ namespace Zalveno.Tests;
 /// talking, attached files, stopping, going on, and the offers under an answer.</summary>
 public class ChatTests
 {
-    static TextBox Box(Control form) => Kit.One<InputBox>(form).Box;
+    static TextBox Box(Control chat) => Kit.One<InputBox>(chat).Box;
 
-    static void Say(Control form, string text)
+    static void Say(Control chat, string text)
     {
-        Box(form).Text = text;
-        Kit.Key(Box(form), Keys.Enter);
+        Box(chat).Text = text;
+        Kit.Key(Box(chat), Keys.Enter);
     }
 
-    static Bubble Last(Control form) => Kit.All(form).OfType<Bubble>().Last();
+    static Bubble Last(Control chat) => Kit.All(chat).OfType<Bubble>().Last();
 
     static Task Press(Bubble bubble, string label) =>
         Kit.Field<List<(string, Func<Task>)>>(bubble, "_btns").Last(b => b.Item1 == label).Item2();
 
-    static async Task<(ChatPanel, Form)> Open(AppState state)
+    /// <summary>The window's chat page, loaded.</summary>
+    static async Task<ChatPanel> Open(MainWindow window)
     {
-        var chat = new ChatPanel(state);
-        var form = Kit.Host(chat);
+        var chat = Kit.Page<ChatPanel>(window, "Chat");
         await chat.LoadFromServer();
-        return (chat, form);
+        return chat;
     }
 
     // Job 12: an app that is open is closed here; one that is not goes to the server, which asks this PC back.
@@ -30,21 +30,17 @@ public class ChatTests
     public void ThisPcClosesItsOwnAppsAndAnswersTheServer()
     {
         var state = Kit.Fresh(out var cookie);
-        using var clock = Kit.Xclock();
         string chatId = "";
-        Ui.Run(async () =>
+        Kit.Xclock(clock => Ui.Window(state, async window =>
         {
-            var (chat, form) = await Open(state);
-            using (form)
-            {
-                Say(form, "close xclock");
-                await Ui.Until(() => Last(form).Body == "Closed xclock.", "the app closed");
-                Assert.True(clock.HasExited);
-                Say(form, "close spotify");
-                await Ui.Until(() => Last(form).Body.StartsWith("Spotify is not open."), "this PC's answer through the server");
-                chatId = chat.Chat;
-            }
-        });
+            var chat = await Open(window);
+            Say(chat, "close xclock");
+            await Ui.Until(() => Last(chat).Body == "Closed xclock.", "the app closed");
+            Assert.True(clock.HasExited);
+            Say(chat, "close spotify");
+            await Ui.Until(() => Last(chat).Body.StartsWith("Spotify is not open."), "this PC's answer through the server");
+            chatId = chat.Chat;
+        }));
         Assert.True(Kit.Wait(() => Kit.Get(cookie, "/api/thread?chat=" + chatId)!.ToJsonString().Contains("Closed xclock.")));
     }
 
@@ -53,68 +49,72 @@ public class ChatTests
     public void APageIsFetchedByThisPcAndQuoted()
     {
         var state = Kit.Fresh();
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            var (_, form) = await Open(state);
-            using (form)
-            {
-                Say(form, $"what does {Kit.Stub}/app say");
-                await Ui.Until(() => Last(form).ButtonLabels.Contains("127.0.0.1"), "the link", 30);
-                Assert.EndsWith(" Your notes and reminders live here. This is the stand-in server.”", Last(form).Body);
-                Assert.DoesNotContain("<", Last(form).Body);
-            }
+            var chat = await Open(window);
+            Say(chat, $"what does {Kit.Stub}/app say");
+            await Ui.Until(() => Last(chat).ButtonLabels.Contains("127.0.0.1"), "the link", 30);
+            Assert.EndsWith(" Your notes and reminders live here. This is the stand-in server.”", Last(chat).Body);
+            Assert.DoesNotContain("<", Last(chat).Body);
         });
     }
 
-    // Job 12: talking: silence is said to be silence, and spoken words come back as text in the box.
+    // Job 12: talking: silence is said to be silence, and spoken words come back in the box as the
+    // server's transcriber heard them.
     [Fact]
     public void TalkingPutsTheWordsInTheBox()
     {
         var state = Kit.Fresh();
-        Ui.Run(async () =>
+        var speech = Kit.Speech("buy milk tomorrow");
+        Ui.Window(state, async window =>
         {
-            var (_, form) = await Open(state);
-            using (form)
-            {
-                var talk = Kit.Button(form, "Talk");
-                Environment.SetEnvironmentVariable("ZALVENO_MIC_WAV", null);
-                talk.PerformClick();
-                await Task.Delay(1500);
-                talk.PerformClick();
-                await Ui.Until(() => Kit.Texts(form).Contains("“Stand-in microphone” gave only silence."), "the silence noticed");
+            var chat = await Open(window);
+            var talk = Kit.Button(chat, "Talk");
+            Environment.SetEnvironmentVariable("ZALVENO_MIC_WAV", null);
+            talk.PerformClick();
+            await Task.Delay(1500);
+            talk.PerformClick();
+            await Ui.Until(() => Kit.Texts(chat).Contains("“Stand-in microphone” gave only silence."), "the silence noticed");
 
-                Environment.SetEnvironmentVariable("ZALVENO_MIC_WAV", Kit.Speech("buy milk tomorrow"));
-                talk.PerformClick();
-                await Task.Delay(2500);
-                talk.PerformClick();
-                await Ui.Until(() => Kit.Texts(form).Contains("Fix it if I misheard, then press Enter."), "the words", 30);
-                Assert.NotEmpty(Box(form).Text.Trim());
-                Environment.SetEnvironmentVariable("ZALVENO_MIC_WAV", null);
-            }
+            // What the transcriber makes of the speech as this PC's microphone records it.
+            Environment.SetEnvironmentVariable("ZALVENO_MIC_WAV", speech);
+            Recorder.Start();
+            await Task.Delay(2500);
+            using var server = new Server(state, 20);
+            var (_, heard) = await server.PostBytes("/api/voice/transcribe", Recorder.Stop()!, "audio/wav");
+
+            talk.PerformClick();
+            await Task.Delay(2500);
+            talk.PerformClick();
+            await Ui.Until(() => Kit.Texts(chat).Contains("Fix it if I misheard, then press Enter."), "the words", 30);
+            Assert.Equal(Read.Str(JsonNode.Parse(heard), "text").Trim(), Box(chat).Text);
+            Environment.SetEnvironmentVariable("ZALVENO_MIC_WAV", null);
         });
     }
 
-    // Job 12: a dropped file goes with the next message, the answer is made from its words, and it is read aloud.
+    // Job 12: a dropped file goes with the next message, the answer is made from its words, and it is
+    // read aloud: its speech lands in the stand-in sound card's file (stubs/asound.conf).
     [Fact]
     public void ADroppedFileGoesWithTheMessage()
     {
         var state = Kit.Fresh();
         var file = Path.Combine(Path.GetTempPath(), "shopping.txt");
         File.WriteAllText(file, "eggs flour sugar butter");
-        Ui.Run(async () =>
+        var played = Environment.GetEnvironmentVariable("ZALVENO_SPEAKER_WAV")!;
+        File.Delete(played);
+        Ui.Window(state, async window =>
         {
-            var (chat, form) = await Open(state);
-            using (form)
-            {
-                Kit.One<CheckBox>(form, c => c.Text == "Read replies aloud").Checked = true;
-                typeof(Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                    .Invoke(chat, [new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)]);
-                Assert.Contains("With: shopping.txt", Kit.Texts(form));
-                Say(form, "");
-                await Ui.Until(() => Last(form).Body.StartsWith("shopping.txt has 4 words."), "the answer from the file");
-                Assert.Contains(Kit.All(form).OfType<Bubble>(), b => b.Speaker == Bubble.Who.Me && b.Body == "[shopping.txt]");
-                await Ui.Until(() => typeof(ChatPanel).GetField("_player", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null) != null, "the reply read aloud");
-            }
+            var chat = await Open(window);
+            Kit.One<CheckBox>(chat, c => c.Text == "Read replies aloud").Checked = true;
+            typeof(Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(chat, [new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)]);
+            Assert.Contains("With: shopping.txt", Kit.Texts(chat));
+            Say(chat, "");
+            await Ui.Until(() => Last(chat).Body.StartsWith("shopping.txt has 4 words."), "the answer from the file");
+            Assert.Contains(Kit.All(chat).OfType<Bubble>(), b => b.Speaker == Bubble.Who.Me && b.Body == "[shopping.txt]");
+            // A second of speech, as 16-bit samples after the WAV's header.
+            await Ui.Until(() => File.Exists(played) && new FileInfo(played).Length > 44 + 2 * 22050, "the reply read aloud", 30);
+            Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(played), 0, 4));
         });
         state.VoiceOut = false;
         VoiceConfig.Save(state);
@@ -127,23 +127,24 @@ public class ChatTests
         var state = Kit.Fresh(out var cookie);
         for (int i = 1; i <= 5; i++)
             Kit.Post(cookie, "/api/notes", new JsonObject { ["text"] = $"garden {i}: " + string.Concat(Enumerable.Repeat("the roses want pruning and the beds want weeding ", 4)) });
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            var (_, form) = await Open(state);
-            using (form)
-            {
-                Say(form, "what about the garden");
-                await Ui.Until(() => Last(form).Body.StartsWith("From your notes:"), "the answer streaming");
-                Kit.Button(form, "Stop").PerformClick();
-                await Ui.Until(() => Kit.All(form).OfType<Button>().Any(b => b.Text == "Send"), "the stop");
-                Assert.DoesNotContain("garden 3", Last(form).Body);
+            var chat = await Open(window);
+            Say(chat, "what about the garden");
+            await Ui.Until(() => Last(chat).Body.StartsWith("From your notes:"), "the answer streaming");
+            Kit.Button(chat, "Stop").PerformClick();
+            await Ui.Until(() => Kit.All(chat).OfType<Button>().Any(b => b.Text == "Send"), "the stop");
+            Assert.DoesNotContain("garden 3", Last(chat).Body);
 
-                Say(form, "what about the garden");
-                await Ui.Until(() => Last(form).ButtonLabels.Contains("Go on"), "the offer to go on: " + Last(form).Body + string.Join(",", Last(form).ButtonLabels), 30);
-                Assert.Contains("garden 3", Last(form).Body);
-                await Press(Last(form), "Go on");
-                await Ui.Until(() => Last(form).Body.Contains("garden 1"), "the rest");
-            }
+            // A new chat, so that the window reading the chat again does not redraw it over a
+            // stopped answer the server keeps empty (and the offer under the next one with it).
+            Kit.Button(chat, "New chat").PerformClick();
+            await Ui.Until(() => !Kit.All(chat).OfType<Bubble>().Any(), "a new chat");
+            Say(chat, "what about the garden");
+            await Ui.Until(() => Last(chat).ButtonLabels.Contains("Go on"), "the offer to go on", 30);
+            Assert.Contains("garden 3", Last(chat).Body);
+            await Press(Last(chat), "Go on");
+            await Ui.Until(() => Last(chat).Body.Contains("garden 1"), "the rest");
         });
     }
 
@@ -153,13 +154,9 @@ public class ChatTests
     public void OffersUnderAnAnswerAct()
     {
         var state = Kit.Fresh(out var cookie);
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            using var window = new MainWindow(state, _ => Task.CompletedTask);
-            window.Show();
-            window.Open("chat");
-            var chat = Kit.One<ChatPanel>(window);
-            await chat.LoadFromServer();
+            var chat = await Open(window);
             Say(chat, "remind me to water the plants");
             await Ui.Until(() => Last(chat).ButtonLabels.Contains("Tomorrow morning"), "the options");
             await Press(Last(chat), "Tomorrow morning");

@@ -62,25 +62,29 @@ public class CheckModeTests
         Assert.Matches(@"44100 Hz stereo-then-mono: STARTED 35280 bytes", output);
     }
 
-    // Job 22: --wasapi-probe says the audio session API cannot be reached here, and fails.
+    // Job 22: --wasapi-probe lists the stand-in microphone as the one capture endpoint, mixing in
+    // the format of the WAV it hears, and opens it.
     [Fact]
-    public void WasapiProbeSaysWhatItCannotReach()
+    public void WasapiProbeListsAndOpensTheEndpoint()
     {
-        var (code, output) = Kit.Run("--wasapi-probe", Kit.NewHome());
-        Assert.NotEqual(0, code);
-        Assert.Contains("the audio session API cannot be reached on this system", output);
+        var (code, output) = Kit.Run("--wasapi-probe", Kit.NewHome(), 60, null, ("ZALVENO_MIC_WAV", Kit.Speech("hello")));
+        Assert.Equal(0, code);
+        Assert.Contains("endpoints: 1\n  0: Stand-in microphone\n     state active, mix format 22050 Hz, 1 ch, 16-bit, tag 0x0001", output);
+        Assert.Contains("default: Stand-in microphone\n  it opens: yes", output);
     }
 
     // Job 23: --pc-check lists another program's window and matches names asked for it.
     [Fact]
     public void PcCheckListsTheOpenApps()
     {
-        using var clock = Kit.Xclock();
-        var (code, output) = Kit.Run("--pc-check", Kit.NewHome());
-        Assert.Equal(0, code);
-        Assert.Matches(@"\n  xclock +xclock +1 window", output);
-        Assert.Matches(@"\n  the xclock +-> xclock\n", output);
-        Assert.Matches(@"\n  spotify +-> nothing\n", output);
+        Kit.Xclock(_ =>
+        {
+            var (code, output) = Kit.Run("--pc-check", Kit.NewHome());
+            Assert.Equal(0, code);
+            Assert.Matches(@"\n  xclock +xclock +1 window", output);
+            Assert.Matches(@"\n  the xclock +-> xclock\n", output);
+            Assert.Matches(@"\n  spotify +-> nothing\n", output);
+        });
     }
 
     // Job 24: --where-check finds the town, the zone and the weather through the stub.

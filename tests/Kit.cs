@@ -31,7 +31,7 @@ static class Kit
     public static (string User, string Cookie) Account()
     {
         var user = "u" + Guid.NewGuid().ToString("N")[..10];
-        var resp = Http.PostAsync(Stub + "/api/login", Json(new JsonObject { ["user"] = user, ["pass"] = "pw" })).Result;
+        var resp = Http.PostAsync(Stub + "/api/login", Json(new JsonObject { ["user"] = user, ["pass"] = "pw" })).Result.EnsureSuccessStatusCode();
         return (user, resp.Headers.GetValues("Set-Cookie").First().Split(';')[0]);
     }
 
@@ -40,10 +40,7 @@ static class Kit
 
     public static AppState Fresh(out string cookie)
     {
-        // A tray from the test before may still be finishing a sync into the folder.
-        for (int i = 0; Directory.Exists(Paths.Root); i++)
-            try { Directory.Delete(Paths.Root, true); }
-            catch (IOException) when (i < 50) { Thread.Sleep(100); }
+        if (Directory.Exists(Paths.Root)) Directory.Delete(Paths.Root, true);
         var (user, c) = Account();
         SignedIn(Paths.Root, user, c);
         cookie = c;
@@ -73,7 +70,7 @@ static class Kit
     {
         using var req = new HttpRequestMessage(HttpMethod.Post, Stub + path) { Content = Json(body) };
         req.Headers.Add("cookie", cookie);
-        var text = Http.SendAsync(req).Result.Content.ReadAsStringAsync().Result;
+        var text = Http.SendAsync(req).Result.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
         return JsonNode.Parse(text);
     }
 
@@ -81,7 +78,7 @@ static class Kit
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, Stub + path);
         req.Headers.Add("cookie", cookie);
-        return JsonNode.Parse(Http.SendAsync(req).Result.Content.ReadAsStringAsync().Result);
+        return JsonNode.Parse(Http.SendAsync(req).Result.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result);
     }
 
     public static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -98,7 +95,10 @@ static class Kit
     public static JsonNode? Open(string cookie, string id) =>
         Get(cookie, "/api/reminders?scope=all&limit=500")!["items"]!.AsArray().FirstOrDefault(r => Read.Str(r, "id") == id);
 
-    /// <summary>The program run the way a user runs it, with a flag: its exit code and what it printed.</summary>
+    /// <summary>The program run the way a user runs it, with a flag: its exit code and what it printed.
+    /// Mono 6.8 can take up to a minute more to shut down, waiting on a parked thread-pool worker, and
+    /// now and then aborts while shutting down, after the program's own work ("* Assertion at
+    /// mono-threads.c"): the wait allows for the first, and a run ended by the second is run again.</summary>
     public static (int Code, string Output) Run(string args, string home, int seconds = 60, Action<Process>? meanwhile = null, params (string, string)[] env)
     {
         var start = new ProcessStartInfo("mono", $"\"{Exe}\" {args}")
@@ -107,20 +107,26 @@ static class Kit
         };
         start.EnvironmentVariables["ZALVENO_HOME"] = home;
         foreach (var (k, v) in env) start.EnvironmentVariables[k] = v;
-        using var p = Process.Start(start)!;
-        var output = p.StandardOutput.ReadToEndAsync();
-        var errors = p.StandardError.ReadToEndAsync();
-        meanwhile?.Invoke(p);
-        if (!p.WaitForExit(seconds * 1000)) { p.Kill(); throw new TimeoutException(args + " did not end: " + output.Result); }
-        return (p.ExitCode, output.Result + errors.Result);
+        for (int run = 1; ; run++)
+        {
+            using var p = Process.Start(start)!;
+            var output = p.StandardOutput.ReadToEndAsync();
+            var errors = p.StandardError.ReadToEndAsync();
+            try { meanwhile?.Invoke(p); }
+            catch { p.Kill(); throw; }
+            if (!p.WaitForExit((seconds + 60) * 1000)) { p.Kill(); throw new TimeoutException(args + " did not end: " + output.Result); }
+            var said = output.Result + errors.Result;
+            if (run == 1 && p.ExitCode == 134 && said.Contains("* Assertion at mono-threads.c")) continue;
+            return (p.ExitCode, said);
+        }
     }
 
     public static string NewHome() => Path.Combine(Path.GetTempPath(), "zalveno-run-" + Guid.NewGuid().ToString("N")[..8]);
 
-    /// <summary>The X windows whose title holds the words, through xdotool.</summary>
+    /// <summary>The X windows on screen whose title holds the words, through xdotool.</summary>
     public static string[] Windows(string title)
     {
-        var p = Process.Start(new ProcessStartInfo("xdotool", $"search --name \"{title}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var p = Process.Start(new ProcessStartInfo("xdotool", $"search --onlyvisible --name \"{title}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
         var ids = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         return ids.Split('\n', StringSplitOptions.RemoveEmptyEntries);
@@ -134,12 +140,16 @@ static class Kit
         return wav;
     }
 
-    /// <summary>Another program's window on the desk: xclock, until disposed.</summary>
-    public static Process Xclock()
+    /// <summary>Another program's window on the desk, xclock, while the body runs.</summary>
+    public static void Xclock(Action<Process> body)
     {
-        var clock = Process.Start(new ProcessStartInfo("xclock") { UseShellExecute = false })!;
-        Assert.True(Wait(() => Windows("xclock").Length > 0, 15));
-        return clock;
+        using var clock = Process.Start(new ProcessStartInfo("xclock") { UseShellExecute = false })!;
+        try
+        {
+            Assert.True(Wait(() => Windows("xclock").Length > 0, 15));
+            body(clock);
+        }
+        finally { if (!clock.HasExited) clock.Kill(); }
     }
 
     public static bool Wait(Func<bool> done, int seconds = 20)
@@ -181,15 +191,22 @@ static class Kit
     public static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.GetValue(o);
 
-    /// <summary>A page put in a window of its own and shown, as the main window shows it.</summary>
-    public static Form Host(Control page, int width = 900, int height = 700)
+    /// <summary>Chooses a page in the window's sidebar, as a click there does, and gives it.</summary>
+    public static T Page<T>(MainWindow window, string name) where T : Control
     {
-        var form = new Form { ClientSize = new Size(width, height) };
-        page.Dock = DockStyle.Fill;
-        form.Controls.Add(page);
-        form.Show();
-        return form;
+        Key(One<SidebarButton>(window, b => b.Text == name), Keys.Return);
+        return One<T>(window);
     }
+
+    /// <summary>What the window's snack bar says, while it shows.</summary>
+    public static string Snack(MainWindow window)
+    {
+        var bar = Button(window, "Undo").Parent!;
+        return bar.Visible ? bar.Controls.OfType<Label>().Single().Text : "";
+    }
+
+    /// <summary>Presses Undo on the window's snack bar.</summary>
+    public static void Undo(MainWindow window) => Button(window, "Undo").PerformClick();
 }
 
 /// <summary>The one thread with a message loop the windows live on; a test's body runs there.</summary>
@@ -214,17 +231,64 @@ static class Ui
         Pump = pump!;
     }
 
-    /// <summary>Runs the body on the window thread and waits for it.</summary>
+    /// <summary>Dialog answers still waiting for their dialog.</summary>
+    static readonly List<System.Windows.Forms.Timer> Answering = [];
+
+    /// <summary>Runs the body on the window thread and waits for it; answers it left waiting stop.</summary>
     public static void Run(Func<Task> body, int seconds = 90)
     {
         var done = new TaskCompletionSource<bool>();
         Pump.BeginInvoke(new Action(async () =>
         {
-            try { await body(); done.SetResult(true); }
-            catch (Exception e) { done.SetException(e); }
+            Exception? failed = null;
+            try { await body(); }
+            catch (Exception e) { failed = e; }
+            foreach (var timer in Answering) timer.Dispose();
+            Answering.Clear();
+            if (failed == null) done.SetResult(true);
+            else done.SetException(failed);
         }));
         if (!done.Task.Wait(TimeSpan.FromSeconds(seconds))) throw new TimeoutException("the window thread did not finish");
         done.Task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Runs the body with the program's window, built and joined as Program.Main does it:
+    /// the tray, the main window syncing through the tray, attached to it, made and shown. After the
+    /// body the tray is ended and what it still had running is waited out, so that nothing of it
+    /// writes into the next test's data folder, and every window left open is closed.</summary>
+    public static void Window(AppState state, Func<MainWindow, Task> body, int seconds = 90) => Run(async () =>
+    {
+        var context = new TrayContext(state);
+        state.MainWindow = new MainWindow(state, triggeredByUser => context.SyncAsync(triggeredByUser));
+        TrayContext.Window = state.MainWindow;
+        context.Attach(state.MainWindow);
+        _ = state.MainWindow.Handle;
+        state.MainWindow.Visible = true;
+        try { await body((MainWindow)state.MainWindow); }
+        finally { await End(context, state); }
+    }, seconds);
+
+    static async Task End(TrayContext tray, AppState state)
+    {
+        // As when the process ends: what a page still finishes asks no tray for a sync.
+        state.KeepRunning = false;
+        state.Tray = null;
+        tray.Dispose();
+        TrayContext.Window = null;
+        foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+        // A long poll still open brings a sync only when the account moved since the tray last looked.
+        async Task<bool> Moved()
+        {
+            using var server = new Server(state, 10);
+            var (code, body) = await server.TryGet("/api/rev");
+            return code == 200 && Read.Str(JsonNode.Parse(body), "rev") != state.Rev;
+        }
+        for (var until = DateTime.UtcNow.AddSeconds(40); ; await Task.Delay(100))
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("waited for the tray to end");
+            if (Kit.Field<int>(tray, "_looking") == 1 && await Moved()) continue;
+            if (!Kit.Field<bool>(tray, "_busy")) break;
+        }
     }
 
     /// <summary>Waits on the window thread, letting it work, until the condition holds.</summary>
@@ -246,8 +310,10 @@ static class Ui
         {
             if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.Modal && (which?.Invoke(f) ?? true)) is not { } form) return;
             timer.Dispose();
+            Answering.Remove(timer);
             answer(form);
         };
+        Answering.Add(timer);
         timer.Start();
     }
 }

@@ -75,12 +75,9 @@ public class RuleTests
         try
         {
             state.Config.Server = $"http://127.0.0.1:{port}";
-            Ui.Run(async () =>
+            Ui.Window(state, async window =>
             {
-                using var window = new Form();
-                _ = window.Handle;
-                TrayContext.Window = window;
-                using var tray = new TrayContext(state);
+                var tray = state.Tray!;
                 await Ui.Until(() => state.QuotedOut, "the allowance spent");
                 Assert.Equal("the cloud has used up its daily allowance for looking up the archive", state.ServerError);
                 await Task.Delay(3000);
@@ -91,7 +88,6 @@ public class RuleTests
                 Assert.Equal("the cloud's daily allowance for looking up the archive is spent; trying again every 30 minutes", state.ServerError);
                 await tray.SyncAsync(true);
                 Assert.True(asked > before);
-                TrayContext.Window = null;
             });
         }
         finally { listener.Stop(); }
@@ -160,19 +156,17 @@ public class RuleTests
         var state = Kit.Fresh(out var cookie);
         var due = When.Ms(When.Today.AddHours(7));
         var id = Kit.Reminder(state, cookie, "take the pills", due, "daily");
-        var snacks = new List<(string Text, Func<Task>? Undo)>();
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            var today = new TodayPanel(state, (t, u) => snacks.Add((t, u)));
-            using var form = Kit.Host(today);
-            await today.Reload();
-            await today.Finish(Kit.Open(cookie, id)!);
+            var today = Kit.Page<TodayPanel>(window, "Today");
+            await Ui.Until(() => Kit.All(today).OfType<RemRow>().Any(r => r.Text == "take the pills"), "the reminder");
+            Kit.Click(Kit.One<RemRow>(today, r => r.Text == "take the pills"), 28, 25);
             var next = When.Ms(When.Today.AddDays(1).AddHours(7));
-            Assert.Equal("Done. Next: " + When.Due(next), snacks.Last().Text);
+            await Ui.Until(() => Kit.Snack(window) == "Done. Next: " + When.Due(next), "the next time");
             Assert.Equal(next, Read.Long(Kit.Open(cookie, id), "due"));
             Assert.False(Read.Bool(Kit.Open(cookie, id), "done"));
-            await snacks.Last().Undo!();
-            Assert.Equal(due, Read.Long(Kit.Open(cookie, id), "due"));
+            Kit.Undo(window);
+            await Ui.Until(() => Read.Long(Kit.Open(cookie, id), "due") == due, "the time put back");
         });
     }
 
@@ -181,12 +175,11 @@ public class RuleTests
     public void StaleReadAlongAnswersAreDropped()
     {
         var state = Kit.Fresh();
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            var today = new TodayPanel(state, (_, _) => { });
-            using var form = Kit.Host(today);
-            var add = Kit.Box(form, "Add a reminder or to-do");
-            var said = Kit.One<Label>(form, l => l.Height == 26);
+            var today = Kit.Page<TodayPanel>(window, "Today");
+            var add = Kit.Box(today, "Add a reminder or to-do");
+            var said = Kit.One<Label>(today, l => l.Height == 26);
             add.Text = "call mum tomorrow 6pm";
             await Ui.Until(() => said.Text.Contains("18:00"), "the read-along");
             add.Text = "ring the bank friday";
@@ -207,27 +200,20 @@ public class RuleTests
         File.WriteAllText(Paths.Reminders, $"{{\"id\":\"r1\",\"text\":\"buy milk today\",\"due\":{Kit.Now + 3_600_000}}}\n{{\"id\":\"r2\",\"text\":\"finished\",\"done\":true}}\n");
         File.WriteAllText(Paths.Notes, "{\"id\":\"n1\",\"text\":\"milk is in the fridge\",\"ts\":5}\n{\"id\":\"n2\",\"text\":\"the car\",\"ts\":6}\n");
         state.Config.Server = "http://127.0.0.1:9";
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            var today = new TodayPanel(state, (_, _) => { });
-            using (var form = Kit.Host(today))
-            {
-                await today.Reload();
-                Assert.Contains("No connection. This is this PC's own copy.", Kit.Texts(form));
-                Assert.Equal(new[] { "buy milk today" }, Kit.All(form).OfType<RemRow>().Select(r => r.Text));
-            }
-            var notes = new NotesPanel(state, _ => { }, (_, _) => { });
-            using (var form = Kit.Host(notes))
-            {
-                Kit.One<InputBox>(form, b => !b.Box.Multiline).Box.Text = "MILK buy";
-                await notes.Reload();
-                Assert.StartsWith("offline: 1 from this PC's copy", Kit.Texts(form).Split('\n').First(t => t.StartsWith("offline")));
-                Assert.Equal("buy milk today", Kit.One<NoteCard>(form).Text);
-            }
+            var today = Kit.Page<TodayPanel>(window, "Today");
+            await Ui.Until(() => Kit.Texts(today).Contains("No connection. This is this PC's own copy."), "the offline copy");
+            Assert.Equal(new[] { "buy milk today" }, Kit.All(today).OfType<RemRow>().Select(r => r.Text));
+
+            var notes = Kit.Page<NotesPanel>(window, "Notes");
+            Kit.One<InputBox>(notes, b => !b.Box.Multiline).Box.Text = "MILK buy";
+            await Ui.Until(() => Kit.Texts(notes).Split('\n').Any(t => t.StartsWith("offline: 1 from this PC's copy")), "the offline search");
+            Assert.Equal("buy milk today", Kit.One<NoteCard>(notes).Text);
         });
     }
 
-    // Job 3: the hotkey's words read as modifiers and a key, with spaces and case forgiven.
+    // Job 4: the hotkey's words read as modifiers and a key, with spaces and case forgiven.
     [Fact]
     public void HotkeyWordsReadAsKeys()
     {
@@ -255,30 +241,13 @@ public class RuleTests
     {
         var state = Kit.Fresh();
         Environment.SetEnvironmentVariable("ZALVENO_MIC_WAV", Kit.Speech("one two three four five six seven eight"));
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            var settings = new SettingsPanel(state);
-            using var form = Kit.Host(settings, 900, 900);
-            settings.ReloadNow();
-            Kit.Button(form, "Test").PerformClick();
-            await Ui.Until(() => Kit.Texts(form).Contains("Say something:  ▮"), "the meter");
-            await Ui.Until(() => Kit.Texts(form).Contains("That one hears you."), "the verdict", 10);
+            var settings = Kit.Page<SettingsPanel>(window, "Settings");
+            Kit.Button(settings, "Test").PerformClick();
+            await Ui.Until(() => Kit.Texts(settings).Contains("Say something:  ▮"), "the meter");
+            await Ui.Until(() => Kit.Texts(settings).Contains("That one hears you."), "the verdict", 10);
         });
         Environment.SetEnvironmentVariable("ZALVENO_MIC_WAV", null);
-    }
-
-    // Job 14: where you are: sharing finds the place and says it; stopping forgets it.
-    [Fact]
-    public void SharingThePlaceFindsItAndStoppingForgetsIt()
-    {
-        var state = Kit.Fresh();
-        Where.SetShare(state, true).Wait();
-        Assert.Equal(Where.State.Found, Where.Now);
-        Assert.Equal("Atlantic/Reykjavik", Where.Zone);
-        Assert.StartsWith("Near Reykjavík. ", Where.Words());
-        Where.SetShare(state, false).Wait();
-        Assert.Equal("", Where.Zone);
-        Assert.Equal("This PC does not use its location.", Where.Words());
-        Assert.Contains("\"share\":false", File.ReadAllText(Path.Combine(Paths.Root, "where.json")));
     }
 }

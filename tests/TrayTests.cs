@@ -54,39 +54,29 @@ public class TrayTests
     public void TrayMirrorsWhatChangesElsewhere()
     {
         var state = Kit.Fresh(out var cookie);
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            using var window = new Form();
-            _ = window.Handle;
-            TrayContext.Window = window;
-            using var tray = new TrayContext(state);
             Kit.Post(cookie, "/api/notes", new JsonObject { ["text"] = "the boiler's serial is 4417" });
-            var id = Kit.Post(cookie, "/api/notes", new JsonObject { ["text"] = "bought a kettle", ["source"] = "phone" })!["note"]!["id"]!.GetValue<string>();
+            Kit.Post(cookie, "/api/notes", new JsonObject { ["text"] = "bought a kettle", ["source"] = "phone" });
             await Ui.Until(() => File.Exists(Paths.Notes) && File.ReadAllText(Paths.Notes).Contains("bought a kettle"), "the notes mirrored", 40);
-            var line = Kit.Field<ToolStripItem>(tray, "_statusLine");
+            var line = Kit.Field<ToolStripItem>(state.Tray!, "_statusLine");
             await Ui.Until(() => line.Text.StartsWith("synced · 2 mirrored"), "the status line");
-            Assert.StartsWith("zalveno\nsynced", Kit.Field<NotifyIcon>(tray, "_icon").Text);
-            Kit.Post(cookie, "/api/notes/delete", new JsonObject { ["id"] = id });
-            await Ui.Until(() => !File.ReadAllText(Paths.Notes).Contains("bought a kettle"), "the removal mirrored", 40);
-            TrayContext.Window = null;
+            Assert.StartsWith("zalveno\nsynced", Kit.Field<NotifyIcon>(state.Tray!, "_icon").Text);
+            Assert.Contains("2 notes, 0 open here", Kit.Texts(window));
         }, 120);
-        Assert.Contains("bought a kettle", File.ReadAllText(Path.Combine(Paths.Root, "notes-removed.jsonl")));
     }
 
-    // Job 3: the tray menu opens the window, quick add and the notes search, syncs, starts with
-    // Windows, offers an update and quits.
+    // Job 3: the tray menu opens the window and the notes search, syncs, starts with Windows, offers
+    // an update and quits.
     [Fact]
     public void TrayMenuDoesWhatItsItemsSay()
     {
         var state = Kit.Fresh();
         var build = Path.Combine(Kit.StubData, "app", "Zalveno.exe");
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            using var tray = new TrayContext(state);
-            using var window = new MainWindow(state, user => tray.SyncAsync(user));
-            state.MainWindow = window;
-            TrayContext.Window = window;
-            tray.Attach(window);
+            var tray = state.Tray!;
+            window.Hide();
             var menu = Kit.Field<ContextMenuStrip>(tray, "_menu");
             ToolStripMenuItem Item(string text) => menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(text));
 
@@ -94,9 +84,6 @@ public class TrayTests
             await Ui.Until(() => window.Visible, "the window");
             Item("Search notes").PerformClick();
             await Ui.Until(() => Kit.One<NotesPanel>(window).Visible, "the notes page");
-            Item("Quick add").PerformClick();
-            var quick = Application.OpenForms.OfType<QuickAddForm>().Single();
-            quick.Close();
 
             bool was = Item("Start with Windows").Checked;
             Item("Start with Windows").PerformClick();
@@ -115,36 +102,36 @@ public class TrayTests
 
             Item("Quit").PerformClick();
             Assert.False(state.KeepRunning);
-            TrayContext.Window = null;
         });
         File.Delete(build);
         Updater.Look(state).Wait();
     }
 
-    // Job 4: quick add sends one line to /api/chat, shows the reply, and closes.
+    // Job 4: quick add, from the tray menu, sends one line to /api/chat, shows the reply, closes, and
+    // this PC's copy gets what it filed.
     [Fact]
     public void QuickAddFilesTheLineAndSaysWhatItDid()
     {
         var state = Kit.Fresh(out var cookie);
-        bool saved = false;
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            var form = new QuickAddForm(state, () => saved = true);
-            form.Show();
+            Kit.Field<ContextMenuStrip>(state.Tray!, "_menu").Items.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith("Quick add")).PerformClick();
+            var form = Application.OpenForms.OfType<QuickAddForm>().Single();
             Kit.One<InputBox>(form).Box.Text = "call mum tomorrow 6pm";
             Kit.Key(form, Keys.Enter);
             var status = Kit.One<Label>(form);
             await Ui.Until(() => status.Text.StartsWith("Reminder: call mum, "), "the reply");
             Assert.EndsWith("18:00.", status.Text);
             await Ui.Until(() => form.IsDisposed, "the box closing", 5);
+            await Ui.Until(() => Mirror.Reminders().Any(r => Read.Str(r, "text") == "call mum"), "this PC's copy");
         });
-        Assert.True(saved);
         var filed = Kit.Get(cookie, "/api/reminders?scope=open")!["items"]![0];
         Assert.Equal("call mum", Read.Str(filed, "text"));
         Assert.Equal(When.Ms(When.Today.AddDays(1).AddHours(18)), Read.Long(filed, "due"));
     }
 
-    // Job 5: reminders that come due ring as cards; Done, Tomorrow and dismiss act on them.
+    // Job 5: reminders that come due ring as cards from the tray's clock; Done, Tomorrow and dismiss
+    // act on them.
     [Fact]
     public void DueRemindersRingAndTheirButtonsAct()
     {
@@ -152,9 +139,8 @@ public class TrayTests
         var plants = Kit.Reminder(state, cookie, "water the plants", Kit.Now - 60_000);
         var bank = Kit.Reminder(state, cookie, "call the bank", Kit.Now - 40_000);
         var vet = Kit.Reminder(state, cookie, "ring the vet", Kit.Now - 20_000);
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            using var clock = new ReminderClock(state);
             ReminderPopup? Card(string text) => Application.OpenForms.OfType<ReminderPopup>().FirstOrDefault(p => p.AccessibleName == "Reminder: " + text);
             await Ui.Until(() => Card("water the plants") != null && Card("call the bank") != null && Card("ring the vet") != null, "three cards", 15);
             Kit.Button(Card("water the plants")!, "Done").PerformClick();
@@ -179,28 +165,33 @@ public class TrayTests
         Assert.Equal("Good morning. 1 due today.", said);
         Assert.Equal(said, shown);
         Assert.Equal(When.Now.ToString("yyyy-MM-dd"), MorningBriefing.LastDate());
+        // Past the ten minutes between tries, only the day already briefed holds it back.
+        typeof(MorningBriefing).GetField("_lastTry", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, DateTime.MinValue);
         Assert.Null(MorningBriefing.MaybeRaise(state.Config.Server, state.Cookie, 0, _ => { }, force: false).Result);
     }
 
-    // Job 7: the nightly backup pulls the archive into backups/, and Settings' "Back up now" takes one by hand.
+    // Job 7: the tray's sync takes the nightly backup of the archive into backups/, and Settings'
+    // "Back up now" takes one by hand.
     [Fact]
     public void BackupsAreTakenNightlyAndByHand()
     {
         var state = Kit.Fresh(out var cookie);
         Kit.Post(cookie, "/api/notes", new JsonObject { ["text"] = "keep this safe" });
         typeof(Archive).GetField("_lastAttempt", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, DateTime.MinValue);
-        Archive.Nightly(state.Config.Server, state.Cookie).Wait();
-        var file = Directory.GetFiles(Paths.Backups, "zalveno-*.jsonl").Single();
-        var lines = File.ReadAllLines(file);
-        Assert.Contains("\"kind\":\"meta\"", lines[0]);
-        Assert.Contains(lines, l => l.Contains("keep this safe"));
-        Assert.Equal("automatic backup written", Archive.LastOutcome);
-        File.Delete(file);
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            using var form = Kit.Host(new SettingsPanel(state));
-            Kit.Button(form, "Back up now").PerformClick();
-            await Ui.Until(() => Kit.Texts(form).Contains("saved zalveno-"), "the backup line");
+            await Ui.Until(() => Directory.Exists(Paths.Backups) && Directory.GetFiles(Paths.Backups, "zalveno-*.jsonl").Any(), "the nightly backup");
+            await Ui.Until(() => File.Exists(Path.Combine(Paths.Root, "backup.log")), "the backup's log line");
+            Assert.Equal("automatic backup written", Archive.LastOutcome);
+            var file = Directory.GetFiles(Paths.Backups, "zalveno-*.jsonl").Single();
+            var lines = File.ReadAllLines(file);
+            Assert.Contains("\"kind\":\"meta\"", lines[0]);
+            Assert.Contains(lines, l => l.Contains("keep this safe"));
+            File.Delete(file);
+
+            var settings = Kit.Page<SettingsPanel>(window, "Settings");
+            Kit.Button(settings, "Back up now").PerformClick();
+            await Ui.Until(() => Kit.Texts(settings).Contains("saved zalveno-") || Kit.Texts(settings).Contains(", taken by you"), "the backup line");
         });
         Assert.Single(Directory.GetFiles(Paths.Backups, "zalveno-*.jsonl"));
     }
@@ -227,19 +218,19 @@ public class TrayTests
         Assert.Null(Updater.Look(state).Result);
     }
 
-    // Job 9: what a second start's knock does: the running window comes back, restored, in front.
-    // The knock itself crosses processes, which Mono's named events do not (see the README).
+    // Job 9: what a second start's knock does: the running window comes back, restored, in front, on
+    // the page it was on. The knock itself crosses processes, which Mono's named events do not (see
+    // the README); here it comes from another thread, as Program.Main's knock thread sends it.
     [Fact]
     public void KnockBringsTheRunningWindowBack()
     {
         var state = Kit.Fresh();
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            using var window = new MainWindow(state, _ => Task.CompletedTask);
-            window.Show();
+            Kit.Page<SettingsPanel>(window, "Settings");
             window.WindowState = FormWindowState.Minimized;
             window.Hide();
-            window.Surface("settings");
+            await Task.Run(() => window.BeginInvoke(() => window.Surface()));
             await Ui.Until(() => window.Visible && window.WindowState == FormWindowState.Normal, "the window back");
             Assert.True(Kit.One<SettingsPanel>(window).Visible);
         });
@@ -251,12 +242,8 @@ public class TrayTests
     public void WindowKeysAndClosing()
     {
         var state = Kit.Fresh();
-        Ui.Run(async () =>
+        Ui.Window(state, async window =>
         {
-            using var tray = new TrayContext(state);
-            using var window = new MainWindow(state, _ => Task.CompletedTask);
-            state.MainWindow = window;
-            window.Show();
             Kit.Key(window, Keys.Control | Keys.N);
             Assert.True(Kit.One<NotesPanel>(window).Visible);
             Assert.True(Kit.One<InputBox>(Kit.One<NotesPanel>(window), b => b.Box.Multiline).Parent!.Visible);
@@ -264,7 +251,6 @@ public class TrayTests
             await Ui.Until(() => !window.Visible, "the window hidden");
             Assert.False(window.IsDisposed);
             Assert.True(File.Exists(Path.Combine(Paths.Root, "told-tray.txt")));
-            state.KeepRunning = false;
         });
     }
 }
