@@ -87,7 +87,7 @@ static class Program
             if (login.ShowDialog() != DialogResult.OK && !state.Config.IsUsable) return 1;
         }
 
-        var context = new TrayContext(state);
+        using var context = new TrayContext(state);
         state.MainWindow = new MainWindow(state, triggeredByUser => context.SyncAsync(triggeredByUser));
         TrayContext.Window = state.MainWindow; // lets the brain act on the list directly — §67
         context.Attach(state.MainWindow);
@@ -97,6 +97,8 @@ static class Program
         // also needs before it can post.
         _ = state.MainWindow.Handle; // create the handle now — managed Bounds are wrong until then (§25)
         if (!startHidden) state.MainWindow.Visible = true;
+        // Application.Run shows the tray's MainForm, so a start in the tray runs without one.
+        if (startHidden) context.MainForm = null;
 
         // Second launches knock here. A Visible assignment during a tray-only boot did not
         // reliably show the window, so the knock always goes through the full path: release

@@ -438,7 +438,6 @@ internal sealed class TrayContext : ApplicationContext
             }
             _state.BrainUp = await Brain.Probe(_state.Config.AiUrl);
             _state.BrainLabel = "brain" + (_state.BrainUp ? $": awake on port {Brain.PortOf(_state.Config.AiUrl)}" : ": asleep -- no model answering");
-            Paint();
 
             if (triggeredByUser && outcome.Error != null)
                 Balloon(2500, "zalveno could not sync", outcome.Error, ToolTipIcon.Warning);
@@ -449,9 +448,9 @@ internal sealed class TrayContext : ApplicationContext
         {
             _state.ServerError = e.Message;
             _state.Online = false;
-            Paint();
         }
-        finally { _busy = false; }
+        // The menu is painted once the pass is over, so that "Sync now" can be pressed again.
+        finally { _busy = false; Paint(); }
     }
 
     private async Task TryBriefing(bool refreshSettings = true)

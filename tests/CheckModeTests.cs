@@ -24,6 +24,20 @@ public class CheckModeTests
         Assert.Contains("verdict       working", output);
     }
 
+    // The tray program started as Windows and the updater start it, with --tray: no window until it is opened.
+    [Fact]
+    public void TrayStartShowsNoWindow()
+    {
+        var home = SignedInHome(out _);
+        Kit.Run("--tray", home, 60, p =>
+        {
+            // The first sync's nightly backup is logged once the program's message loop runs.
+            Assert.True(Kit.Wait(() => File.Exists(Path.Combine(home, "backup.log")), 40));
+            Assert.Empty(Kit.Windows("zalveno"));
+            p.Kill();
+        });
+    }
+
     // Job 18: --briefing-check
     [Fact]
     public void BriefingCheckPassesEveryCheck()

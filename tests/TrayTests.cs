@@ -91,9 +91,12 @@ public class TrayTests
             Item("Start with Windows").PerformClick();
             Assert.Equal(was, AutoStart.Enabled());
 
+            var sync = Kit.Field<ToolStripItem>(tray, "_syncItem");
             state.LastSync = "never";
-            Item("Sync now").PerformClick();
-            await Ui.Until(() => state.LastSync != "never", "a sync");
+            sync.PerformClick();
+            await Ui.Until(() => state.LastSync != "never" && !Kit.Field<bool>(tray, "_busy"), "a sync");
+            Assert.Equal("Sync now", sync.Text);
+            Assert.True(sync.Enabled);
 
             Directory.CreateDirectory(Path.GetDirectoryName(build)!);
             File.Copy(typeof(FactAttribute).Assembly.Location, build, true);
