@@ -211,7 +211,8 @@ public class WindowTests
             var area = Kit.One<ComboBox>(profile, c => c.AccessibleName == "Area");
             area.SelectedIndex = 3;
             Kit.One<FlatBtn>(profile, b => b.Text == "Add" && b.Parent == area.Parent).PerformClick();
-            await Ui.Until(() => Kit.Snack(window) == "Added to your profile: Health", "the fact");
+            // The snack comes before the page is drawn again with the fact.
+            await Ui.Until(() => Kit.Snack(window) == "Added to your profile: Health" && Kit.All(profile).OfType<ProfRow>().Any(r => r.Text.Contains("peanuts")), "the fact");
             ProfRow Fact() => Kit.One<ProfRow>(profile, r => r.Text.Contains("peanuts"));
             Kit.Click(Fact(), 100, 10);
             Ui.OnDialog<AskForm>(ask => { Kit.All(ask).OfType<InputBox>().First().Box.Text = "allergic to peanuts and cashews"; Kit.Button(ask, "Save").PerformClick(); });
