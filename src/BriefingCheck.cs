@@ -92,10 +92,14 @@ internal static class BriefingCheck
 
         var backup = Paths.Reminders;
         // The check overwrites Paths.Reminders, so the real contents are kept here and put back in
-        // the finally block.
+        // the finally block; when they cannot be read, the check stops before touching the file.
         var hadRealDiary = File.Exists(backup);
         var realDiary = "";
-        if (hadRealDiary) { try { realDiary = File.ReadAllText(backup); } catch { } }
+        if (hadRealDiary)
+        {
+            try { realDiary = File.ReadAllText(backup); }
+            catch (Exception ex) { Console.WriteLine("  FAIL  this PC's copy of the reminders could not be kept aside: " + ex.Message); return 1; }
+        }
 
         try
         {
@@ -131,7 +135,7 @@ internal static class BriefingCheck
             Says("it counts tomorrow", line, "1 tomorrow", ref a);
             Says("it counts promises beyond tomorrow", line, "1 booked beyond tomorrow", ref a);
             Says("it counts undated tasks", line, "1 open task", ref a);
-            Says("a finished reminder is not counted", line ?? "x", "", ref a);
+            Says("a finished reminder is not counted", line ?? "x", "1 open task - ", ref a);
             // Checks that the finished reminder's text never reaches the sentence.
             if (line is not null && !line.Contains("finished")) { a.pass++; Console.WriteLine("  ok    " + "a closed reminder stays out of the sentence"); }
             else { a.fail++; Console.WriteLine("  FAIL  " + "a closed reminder leaked into the sentence"); }

@@ -135,7 +135,11 @@ sealed class ChatList : Panel {
         await Reload();
         // The undo sends the opposite action: archive and unarchive swap, and remove is undone by
         // restore.
-        _snack(said, async () => { await Tell(new JsonObject { [back] = id }); await Reload(); });
+        _snack(said, async () => {
+            // An undo that did not go through says why, as the change itself does.
+            if (await Tell(new JsonObject { [back] = id }) is { } undoWhy) { _snack(char.ToUpperInvariant(undoWhy[0]) + undoWhy[1..] + ".", null); return; }
+            await Reload();
+        });
     }
 
     protected override void Dispose(bool disposing) { if (disposing) _wait.Dispose(); base.Dispose(disposing); }

@@ -510,6 +510,8 @@ internal sealed class ChatPanel : UserControl
             switch (evt)
             {
                 case "delta":
+                    // Words that come after an action go in an answer bubble of their own, under it.
+                    if (acted && said != reply) { reply = new Bubble(Bubble.Who.Zalveno, ""); Add(reply); }
                     answer.Append(Read.Str(data, "t"));
                     said = reply;
                     reply.Set(answer.ToString());

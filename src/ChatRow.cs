@@ -100,9 +100,9 @@ internal sealed class ChatRow : Control, IFit
             _on ? Theme.Soft : Theme.Hover,
             Focused ? Theme.SoftLine : null);
         var fg = _on ? Theme.Accent : _dim ? Theme.Dim : Theme.Ink;
-        // While hovered, the title loses 40 px of width to leave room for the dots. A found row
-        // puts the title in a 20 px band at the top.
-        TextRenderer.DrawText(e.Graphics, Text, Theme.Font(10f), new Rectangle(10, _found.Length > 0 ? 5 : 0, Width - (_over ? 40 : 18), _found.Length > 0 ? 20 : Height), fg,
+        // While hovered or focused, the title loses 40 px of width to leave room for the dots. A
+        // found row puts the title in a 20 px band at the top.
+        TextRenderer.DrawText(e.Graphics, Text, Theme.Font(10f), new Rectangle(10, _found.Length > 0 ? 5 : 0, Width - (_over || Focused ? 40 : 18), _found.Length > 0 ? 20 : Height), fg,
             TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
         if (_found.Length > 0)
             TextRenderer.DrawText(e.Graphics, _found, Theme.Font(8.5f), new Rectangle(10, 25, Width - 18, 18), Theme.Dim,

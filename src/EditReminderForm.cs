@@ -168,6 +168,7 @@ internal sealed class EditReminderForm : Form
 			// unticking restores the preview for whatever is still typed.
 			_when.Enabled = !_clear.Checked;
 			_debounce.Stop();
+			_asked++;   // a preview still out for the typed words is not shown
 			if (_clear.Checked)
 			{
 				_preview.Text = "it will sit in your open tasks with no time";

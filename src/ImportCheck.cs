@@ -109,12 +109,17 @@ static class ImportCheck
         Console.WriteLine("  dry run   would add " + wouldAdd + ", skip " + wouldSkip + " already here, reject " + wouldReject);
         Console.WriteLine("            the dialog would say: \"This would add " + wouldAdd + " records. Nothing is deleted. Restore?\"");
         // Nothing would be added, so the real import and the second pass are skipped. That is a
-        // pass only when the file held records.
+        // pass only when the file held records and the server already holds some of them.
         if (wouldAdd == 0)
         {
             if (records == 0)
             {
                 Console.WriteLine("\n  RESULT: the file holds no records at all. This says nothing about restore.");
+                return 1;
+            }
+            if (wouldSkip == 0)
+            {
+                Console.WriteLine("\n  RESULT: RESTORE FAILS - the server takes none of these " + records + " records (rejects " + wouldReject + ").");
                 return 1;
             }
             Console.WriteLine("\n  RESULT: nothing to add - the server already holds these " + records + " records.");
@@ -144,9 +149,8 @@ static class ImportCheck
         string again;
         try
         {
-            // Only the reply text is used. An error reply on this pass counts as 0 added, so it
-            // reads as idempotent.
-            again = server.PostText("/api/import", body, "text/plain", CancellationToken.None).GetAwaiter().GetResult().Item2;
+            // An error reply on this pass fails the check, as on the first.
+            (status, again) = server.PostText("/api/import", body, "text/plain", CancellationToken.None).GetAwaiter().GetResult();
         }
         catch (Exception ex)
         {
@@ -156,6 +160,11 @@ static class ImportCheck
             return 0;
         }
         var second = Parse(again);
+        if (second == null)
+        {
+            Console.WriteLine("  twice     " + status + " FAILED: " + Trim(again));
+            return 1;
+        }
         int addedAgain = 0, skippedAgain = 0;
         if (second != null) (addedAgain, skippedAgain, _) = Counts(second);
         Console.WriteLine("  twice     importing the same file again adds " + addedAgain + " and skips " + skippedAgain);

@@ -71,12 +71,12 @@ internal static class MicProbe
         // The buffer holds 400 ms of 16-bit audio: at 44100 Hz mono that is 44100 × 2 × 400 / 1000
         // = 35280 bytes. The 1.2 s wait is longer than this, so it can fill.
         var buffer = new byte[rate * channels * 2 * 400 / 1000];
-        // The buffer is pinned because the driver writes into it by address while recording; it is
-        // freed only after the device is closed.
+        // The buffer is pinned because the driver writes into it by address while recording; it and
+        // the event are freed only after the device is closed.
         var pin = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+        nint signal = Win.Microphone.CreateEventW(IntPtr.Zero, false, false, IntPtr.Zero);
         try
         {
-            nint signal = Win.Microphone.CreateEventW(IntPtr.Zero, false, false, IntPtr.Zero);
             // 0x50000: CALLBACK_EVENT
             uint opened = Win.Microphone.OpenEvent(out int handle, device, ref format, signal, IntPtr.Zero, 0x50000u);
             if (opened != 0) return "open " + Win.Microphone.Describe(opened);
@@ -84,7 +84,8 @@ internal static class MicProbe
             // struct passed by reference.
             var header = new Win.Microphone.Header { data = pin.AddrOfPinnedObject(), bufferLength = buffer.Length };
             int size = Marshal.SizeOf<Win.Microphone.Header>();
-            uint added = AddBufferRef(handle, ref header, size);
+            uint added = Win.Microphone.Prepare(handle, ref header, size);
+            if (added == 0) added = AddBufferRef(handle, ref header, size);
             if (added != 0)
             {
                 Win.Microphone.Close(handle);
@@ -112,6 +113,7 @@ internal static class MicProbe
         finally
         {
             pin.Free();
+            Win.Microphone.CloseHandle(signal);
         }
     }
 

@@ -71,7 +71,7 @@ sealed class MoneyCard : Control, IFit
         {
             // The name stops 180 pixels short of the right edge so it cannot run into the
             // 160-pixel amount column.
-            TextRenderer.DrawText(g, name, Theme.Font(10.5f), new Rectangle(18, y, Width - 180, 22), Theme.Ink,
+            TextRenderer.DrawText(g, name, Theme.Font(10.5f), new Rectangle(18, y, Width - 198, 22), Theme.Ink,
                 TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
             TextRenderer.DrawText(g, money, Theme.Font(10.5f, true),
                 new Rectangle(Width - 178, y, 160, 22), Theme.Ink,

@@ -105,9 +105,11 @@ internal sealed class NoteCard : Control, IFit
             ScrollBars = ScrollBars.Vertical
         };
         Controls.Add(_edit);
-        // The normal actions are replaced by Save and Cancel; Cancel relies on the owner's Redraw
-        // to rebuild the card.
+        // The normal actions are replaced by Save and Cancel, and disposed; Cancel relies on the
+        // owner's Redraw to rebuild the card.
+        var old = _acts.Controls.Cast<Control>().ToList();
         _acts.Controls.Clear();
+        old.ForEach(b => b.Dispose());
         // The editor text uses "\r\n", so SaveEdit receives Windows line breaks, not the "\n"
         // stored in the note.
         Mk("Save", () => _owner.SaveEdit(_n, _edit.Text));

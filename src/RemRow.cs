@@ -54,8 +54,9 @@ internal sealed class RemRow : Control, IFit
 
         _done = async () =>
         {
-            // Set before awaiting so the row paints ticked and dimmed at once, and further clicks
-            // and Space presses are ignored while the owner finishes it.
+            // Set before awaiting so the row paints ticked and dimmed at once, and further clicks,
+            // on the tick or on Done, and Space presses are ignored while the owner finishes it.
+            if (_going) return;
             _going = true; Invalidate();
             await owner.Finish(n);
         };

@@ -416,12 +416,17 @@ internal sealed class Server : IDisposable
                 if (File.Exists(Paths.Reminders))
                     foreach (var line in File.ReadAllLines(Paths.Reminders))
                     {
-                        if (string.IsNullOrWhiteSpace(line)) continue;
-                        if (JsonNode.Parse(line) is not JsonObject o) continue;
-                        var id = o["id"]?.GetValue<string>();
-                        if (string.IsNullOrEmpty(id)) continue;
-                        if (o["synced"]?.GetValue<bool>() ?? false) localById[id] = o;
-                        else local.Add(o);     // no receipt: unsynced, or made here first
+                        // A line that cannot be read is passed over, not the rest of the file with it.
+                        try
+                        {
+                            if (string.IsNullOrWhiteSpace(line)) continue;
+                            if (JsonNode.Parse(line) is not JsonObject o) continue;
+                            var id = o["id"]?.GetValue<string>();
+                            if (string.IsNullOrEmpty(id)) continue;
+                            if (o["synced"]?.GetValue<bool>() ?? false) localById[id] = o;
+                            else local.Add(o);     // no receipt: unsynced, or made here first
+                        }
+                        catch { }
                     }
             }
             catch { }

@@ -37,9 +37,9 @@ internal static class ServerError
         }
         // Anything else is shown on one line and cut short.
         string line = body.Replace("\n", " ").Trim();
-        // The body is cut to 140 characters before the known phrases are looked for, so a phrase
-        // past that point is missed.
-        return ExplainKnown(line.Length <= 140 ? line : line[..140] + "...");
+        // The known phrases are looked for in the whole body; anything else is cut to 140 characters.
+        string known = ExplainKnown(line);
+        return known != line || line.Length <= 140 ? known : line[..140] + "...";
     }
 
     /// <summary>True when the server has run out of what it allows in one day.</summary>

@@ -21,6 +21,7 @@ internal sealed class TrayContext : ApplicationContext
     private readonly ToolStripItem _updateItem;
     private QuickAddForm? _quickAdd;
     private bool _busy;
+    private readonly object _gate = new();
     /// <summary>The main window, once there is one.</summary>
     internal static Form? Window;
     /// <summary>The page the last balloon opens when clicked, or null for the default one.</summary>
@@ -368,8 +369,8 @@ internal sealed class TrayContext : ApplicationContext
     /// </summary>
     private async Task SyncOnce(bool triggeredByUser)
     {
-        // The flag is only read and set on whichever thread calls in. The timer calls in from the
-        // thread pool, so two passes that start together can both get past it.
+        // The timer calls in from the thread pool, so the flag is taken under a lock below, and of
+        // two passes that start together only one gets past it.
         if (_busy) return;
 
         // A spent daily allowance is forgotten at the change of day. While it holds, the timer
@@ -399,7 +400,7 @@ internal sealed class TrayContext : ApplicationContext
             _state.QuotaProbedAt = DateTime.Now;
         }
 
-        _busy = true;
+        lock (_gate) { if (_busy) return; _busy = true; }
         try
         {
             using var server = new Server(_state, 20);

@@ -180,6 +180,33 @@ public class ChatTests
             await Ui.Until(() => Last(chat).ButtonLabels.Contains("See it"), "the money offer");
             await Press(Last(chat), "See it");
             Assert.True(Kit.One<ProfilePanel>(window).Visible);
+
+            // Words the server streams after an action go under it, in an answer of their own.
+            var listener = new System.Net.HttpListener();
+            var at = $"http://127.0.0.1:{5300 + new Random().Next(600)}/";
+            listener.Prefixes.Add(at);
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                var ctx = await listener.GetContextAsync();
+                while (ctx.Request.Url!.AbsolutePath != "/api/room") { ctx.Response.StatusCode = 404; ctx.Response.Close(); ctx = await listener.GetContextAsync(); }
+                var body = System.Text.Encoding.UTF8.GetBytes("event: action\ndata: {\"action\":\"note\",\"reply\":\"Noted: the gate code is 4512\"}\n\n"
+                    + "event: delta\ndata: {\"t\":\"And the bins go out \"}\n\nevent: delta\ndata: {\"t\":\"on Tuesday.\"}\n\n");
+                ctx.Response.ContentType = "text/event-stream";
+                ctx.Response.OutputStream.Write(body, 0, body.Length);
+                ctx.Response.Close();
+            });
+            var stub = state.Config.Server;
+            state.Config.Server = at.TrimEnd('/');
+            try
+            {
+                Kit.Page<ChatPanel>(window, "Chat");
+                Say(chat, "note the gate code is 4512, and when do the bins go out");
+                await Ui.Until(() => Last(chat).Body == "And the bins go out on Tuesday.", "the words after the action");
+                var bubbles = Kit.All(chat).OfType<Bubble>().ToList();
+                Assert.Equal((Bubble.Who.Act, "Noted: the gate code is 4512"), (bubbles[^2].Speaker, bubbles[^2].Body));
+            }
+            finally { state.Config.Server = stub; listener.Stop(); }
         });
         Assert.Single(Kit.Get(cookie, "/api/reminders?scope=open")!["items"]!.AsArray());
     }

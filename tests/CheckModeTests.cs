@@ -45,6 +45,13 @@ public class CheckModeTests
         var (code, output) = Kit.Run("--briefing-check", Kit.NewHome());
         Assert.Equal(0, code);
         Assert.Matches(@"\n\d+ passed, 0 failed", output);
+
+        // This PC's copy of the reminders, held open elsewhere while the check runs, is left as it is.
+        Directory.CreateDirectory(Paths.Root);
+        File.WriteAllText(Paths.Reminders, "{\"id\":\"r1\",\"text\":\"mine\"}\n");
+        using (new FileStream(Paths.Reminders, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Equal(1, BriefingCheck.Run());
+        Assert.Equal("{\"id\":\"r1\",\"text\":\"mine\"}\n", File.ReadAllText(Paths.Reminders));
     }
 
     // Job 19: --interval-check
@@ -170,5 +177,11 @@ public class CheckModeTests
         Assert.Contains("twice     importing the same file again adds 0 and skips 2", output);
         Assert.Contains("RESULT: restore works and is idempotent", output);
         Assert.Contains("a note worth keeping", Kit.Get(cookie, "/api/search?q=worth")!.ToJsonString());
+
+        // A file whose records the server rejects every one of restores nothing, and says so.
+        File.WriteAllText(export, "{\"kind\":\"note\",\"text\":\"a note from an older copy\"}\n{\"kind\":\"reminder\",\"text\":\"a reminder from an older copy\"}\n");
+        (code, output) = Kit.Run($"--restore-check \"{export}\"", home);
+        Assert.Equal(1, code);
+        Assert.Contains("RESULT: RESTORE FAILS - the server takes none of these 2 records (rejects 2).", output);
     }
 }

@@ -7,14 +7,15 @@ namespace Zalveno.Tests;
 public class RuleTests
 {
     // Job 2: the sync merges by id, drops notes the server's complete list no longer holds, keeps a
-    // reminder made here that the server has not seen, and drops a synced one the server deleted.
+    // reminder made here that the server has not seen, past a line it cannot read, and drops a
+    // synced one the server deleted.
     [Fact]
     public void SyncMergesAndRemoves()
     {
         var state = Kit.Fresh(out var cookie);
         var kept = Kit.Post(cookie, "/api/notes", new JsonObject { ["text"] = "on the server" })!["note"]!["id"]!.GetValue<string>();
         File.WriteAllText(Paths.Notes, "{\"id\":\"ngone\",\"text\":\"deleted elsewhere\"}\n{\"id\":\"" + kept + "\",\"text\":\"an older wording\"}\n");
-        File.WriteAllText(Paths.Reminders, "{\"id\":\"rmine\",\"text\":\"made here\"}\n{\"id\":\"rgone\",\"text\":\"deleted elsewhere\",\"synced\":true}\n");
+        File.WriteAllText(Paths.Reminders, "{\"id\":7,\"text\":\"an odd line\"}\n{\"id\":\"rmine\",\"text\":\"made here\"}\n{\"id\":\"rgone\",\"text\":\"deleted elsewhere\",\"synced\":true}\n");
         using var server = new Server(state, 20);
         var outcome = server.Sync().Result;
         Assert.True(outcome.Ok);

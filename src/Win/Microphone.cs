@@ -78,19 +78,20 @@ internal static class Microphone
         0 => "ok",
         1 => "unspecified driver error",
         2 => "no such device",                 // MMSYSERR_BADDEVICEID
-        3 => "bad handle",
+        3 => "the driver is not enabled",      // MMSYSERR_NOTENABLED
         4 => "the microphone is already in use by another program",  // MMSYSERR_ALLOCATED
-        5 => "this device cannot record at 16 kHz mono 16-bit",
-        6 => "abort: the flag was not set",
-        7 => "bad parameter",
-        9 => "out of memory",
+        5 => "bad handle",                     // MMSYSERR_INVALHANDLE
+        6 => "no audio driver installed",      // MMSYSERR_NODRIVER
+        7 => "out of memory",                  // MMSYSERR_NOMEM
+        11 => "bad parameter",                 // MMSYSERR_INVALPARAM
         14 => "the audio driver failed",
         15 => "no audio driver installed",
         16 => "the device is already allocated",
         17 => "not supported",
         18 => "invalid validation handle",
         19 => "the device returned bad data",
-        34 => "not supported by this device",
+        32 => "this device cannot record at 16 kHz mono 16-bit",   // WAVERR_BADFORMAT
+        34 => "the buffer was not prepared",   // WAVERR_UNPREPARED
         _ => "driver error " + code
     };
 
@@ -159,5 +160,5 @@ internal static class Microphone
     /// prepared.
     /// </summary>
     public const uint HeaderDone = 0x1;
-    public const uint HeaderPrepared = 0x4000_0000;
+    public const uint HeaderPrepared = 0x2;
 }

@@ -17,7 +17,7 @@
 #define NAME "Stand-in microphone"
 #define MAPPER 0xFFFFFFFFu
 #define DONE 0x1u             /* Microphone.HeaderDone */
-#define PREPARED 0x40000000u  /* Microphone.HeaderPrepared */
+#define PREPARED 0x2u         /* Microphone.HeaderPrepared */
 #define QUEUED 0x10u
 #define WIM_OPEN 0x3BE
 #define WIM_CLOSE 0x3BF
@@ -225,8 +225,9 @@ uint32_t waveInAddBuffer(int handle, Header *h, int size) {
     Device *d = find(handle);
     if (!d) return 5;
     if (!h || !h->data || h->bufferLength <= 0) return 11;
+    if (!(h->flags & PREPARED)) return 34;          /* WAVERR_UNPREPARED */
     pthread_mutex_lock(&d->lock);
-    if (d->queued == 64) { pthread_mutex_unlock(&d->lock); return 9; }
+    if (d->queued == 64) { pthread_mutex_unlock(&d->lock); return 7; }   /* MMSYSERR_NOMEM */
     h->flags = (h->flags & ~DONE) | QUEUED;
     h->bytesRecorded = 0;
     d->queue[d->queued++] = h;
