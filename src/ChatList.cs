@@ -129,7 +129,8 @@ sealed class ChatList : Panel {
         string? why = await Tell(new JsonObject { [what] = id });
         // The reason is capitalised and ends with a full stop, so it must have at least one
         // character.
-        if (why != null) { _snack(char.ToUpperInvariant(why[0]) + why[1..] + ".", null); return; }
+        void Failed(string reason) => _snack(char.ToUpperInvariant(reason[0]) + reason[1..] + ".", null);
+        if (why != null) { Failed(why); return; }
         // Unarchiving leaves the open chat on screen. Archiving or deleting it leaves it.
         if (id == Current && what != "unarchive") Put?.Invoke();           // a chat can't be open once gone or shelved
         await Reload();
@@ -137,7 +138,7 @@ sealed class ChatList : Panel {
         // restore.
         _snack(said, async () => {
             // An undo that did not go through says why, as the change itself does.
-            if (await Tell(new JsonObject { [back] = id }) is { } undoWhy) { _snack(char.ToUpperInvariant(undoWhy[0]) + undoWhy[1..] + ".", null); return; }
+            if (await Tell(new JsonObject { [back] = id }) is { } undoWhy) { Failed(undoWhy); return; }
             await Reload();
         });
     }

@@ -165,8 +165,7 @@ static class ImportCheck
             Console.WriteLine("  twice     " + status + " FAILED: " + Trim(again));
             return 1;
         }
-        int addedAgain = 0, skippedAgain = 0;
-        if (second != null) (addedAgain, skippedAgain, _) = Counts(second);
+        var (addedAgain, skippedAgain, _) = Counts(second);
         Console.WriteLine("  twice     importing the same file again adds " + addedAgain + " and skips " + skippedAgain);
         // Idempotence is judged only by a second pass adding nothing. Skipped and rejected counts
         // do not affect the verdict.
