@@ -182,22 +182,11 @@ public class ChatTests
             Assert.True(Kit.One<ProfilePanel>(window).Visible);
 
             // Words the server streams after an action go under it, in an answer of their own.
-            var listener = new System.Net.HttpListener();
-            var at = $"http://127.0.0.1:{5300 + new Random().Next(600)}/";
-            listener.Prefixes.Add(at);
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                var ctx = await listener.GetContextAsync();
-                while (ctx.Request.Url!.AbsolutePath != "/api/room") { ctx.Response.StatusCode = 404; ctx.Response.Close(); ctx = await listener.GetContextAsync(); }
-                var body = System.Text.Encoding.UTF8.GetBytes("event: action\ndata: {\"action\":\"note\",\"reply\":\"Noted: the gate code is 4512\"}\n\n"
-                    + "event: delta\ndata: {\"t\":\"And the bins go out \"}\n\nevent: delta\ndata: {\"t\":\"on Tuesday.\"}\n\n");
-                ctx.Response.ContentType = "text/event-stream";
-                ctx.Response.OutputStream.Write(body, 0, body.Length);
-                ctx.Response.Close();
-            });
+            var listener = Kit.Serve(request => request.Url!.AbsolutePath != "/api/room" ? (404, "")
+                : (200, "event: action\ndata: {\"action\":\"note\",\"reply\":\"Noted: the gate code is 4512\"}\n\n"
+                    + "event: delta\ndata: {\"t\":\"And the bins go out \"}\n\nevent: delta\ndata: {\"t\":\"on Tuesday.\"}\n\n"), out var at);
             var stub = state.Config.Server;
-            state.Config.Server = at.TrimEnd('/');
+            state.Config.Server = at;
             try
             {
                 Kit.Page<ChatPanel>(window, "Chat");

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -82,6 +83,29 @@ static class Kit
     }
 
     public static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+    /// <summary>A server of the test's own on a loopback port, at the address given out: every request
+    /// gets the status and text the answer makes of it, until the listener is stopped.</summary>
+    public static HttpListener Serve(Func<HttpListenerRequest, (int Status, string Text)> answer, out string at)
+    {
+        var listener = new HttpListener();
+        at = $"http://127.0.0.1:{5300 + new Random().Next(600)}";
+        listener.Prefixes.Add(at + "/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                var (status, text) = answer(ctx.Request);
+                var body = Encoding.UTF8.GetBytes(text);
+                ctx.Response.StatusCode = status;
+                ctx.Response.OutputStream.Write(body, 0, body.Length);
+                ctx.Response.Close();
+            }
+        });
+        return listener;
+    }
 
     /// <summary>A reminder on the stub, and this PC's copy synced to it.</summary>
     public static string Reminder(AppState state, string cookie, string text, long due, string recurs = "none")

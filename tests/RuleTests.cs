@@ -1,6 +1,3 @@
-using System.Net;
-using System.Text;
-
 namespace Zalveno.Tests;
 
 /// <summary>The rules, branches and error paths the jobs rest on.</summary>
@@ -56,26 +53,15 @@ public class RuleTests
     public void SpentAllowanceIsSaidAndWaitedOut()
     {
         var state = Kit.Fresh();
-        var listener = new HttpListener();
-        int port = 5300 + new Random().Next(600);
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
         int asked = 0;
-        _ = Task.Run(async () =>
+        var listener = Kit.Serve(request =>
         {
-            while (listener.IsListening)
-            {
-                var ctx = await listener.GetContextAsync();
-                if (ctx.Request.Url!.AbsolutePath == "/api/sync") Interlocked.Increment(ref asked);
-                var body = Encoding.UTF8.GetBytes("{\"error\":\"KV list() limit exceeded for the day\",\"code\":\"kv_list_limit\"}");
-                ctx.Response.StatusCode = 503;
-                ctx.Response.OutputStream.Write(body, 0, body.Length);
-                ctx.Response.Close();
-            }
-        });
+            if (request.Url!.AbsolutePath == "/api/sync") Interlocked.Increment(ref asked);
+            return (503, "{\"error\":\"KV list() limit exceeded for the day\",\"code\":\"kv_list_limit\"}");
+        }, out var at);
         try
         {
-            state.Config.Server = $"http://127.0.0.1:{port}";
+            state.Config.Server = at;
             Ui.Window(state, async window =>
             {
                 var tray = state.Tray!;
